@@ -1,0 +1,55 @@
+using GalvoZa.WebApiCom;
+using System;
+using System.Net.Http;
+using System.Runtime.Remoting.Contexts;
+using System.Web;
+using System.Web.Http;
+
+namespace GalvoZa.Controllers
+{
+    /// <summary>
+    /// 服务类
+    /// </summary>
+    public class ServiceController : ApiController
+    {
+        /// <summary>
+        /// 获取jwt的token
+        /// </summary>
+        /// <param name="staffId">员工编号</param>
+        /// <returns></returns>
+        public HttpResponseMessage GetToken(string staffId)
+        {
+            ResultMsg result = null;
+            int iStaffId = 0;
+            if(string.IsNullOrEmpty(staffId) || !int.TryParse(staffId, out iStaffId))
+            {
+                result = new ResultMsg();
+                result.status = (int)StatusCodeEnum.UrlError;
+                result.msg = ((StatusCodeEnum)StatusCodeEnum.UrlError).GetEnumText();
+                result.data = "";
+                return result.toJson();
+            }
+            else
+            {
+
+                Token token = (Token)HttpRuntime.Cache.Get(iStaffId.ToString());
+                if (HttpRuntime.Cache.Get(iStaffId.ToString()) == null)
+                {
+                    //创建Token
+                    token = new Token();
+                    token.StaffId = iStaffId;
+                    token.SignToken = Guid.NewGuid();
+                    token.ExpireTime = DateTime.Now.AddDays(1);
+
+                    HttpRuntime.Cache.Insert(token.StaffId.ToString(), token, null, token.ExpireTime, TimeSpan.Zero);
+                }
+
+                result = new ResultMsg();
+                result.status = (int)StatusCodeEnum.OK;
+                result.msg = "";
+                result.data = token;
+                return result.toJson();
+            }
+        }
+    }
+}

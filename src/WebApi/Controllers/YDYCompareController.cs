@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http;
+using GalvoZa.WebApiCom;
+using GalvoZa.WebApiServer;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace GalvoZa.Controllers
+{
+    public class YDYCompareController : ApiController
+    {
+        [HttpGet]
+        public HttpResponseMessage YDYLabPwd(string LAB_NO)
+        {
+            string oldpwd = "";
+            oldpwd = CommFun.GetMd5(CommFun.GetDecryptString(CommFun.QueryValue(string.Format("select password from qccenter.dbo.tb_lab_info where lab_no='{0}'", (LAB_NO ?? "").Replace("'", "''")))));
+            return QComm.ResponseJson(1, oldpwd, "验证成功");
+        }
+
+        [HttpPost]
+        public HttpResponseMessage GetLabSystem(JObject obj)
+        {
+            string str = JsonConvert.SerializeObject(obj);
+            dynamic v = JsonConvert.DeserializeObject(str);
+            string User_Token = v.User_Token;
+            string UNO = v.UNO;
+            string PROVIDER = v.PROVIDER;
+
+            string uid = CommFun.GetDecryptString(UNO);
+
+            if (UserSession.ISLogin(User_Token, uid, "13", "0"))
+            {
+                return QComm.ToJsonData(TB_YDYCompare.GetLabSystem(uid.ToUpper(), PROVIDER));
+            }
+            else
+            {
+                return QComm.ToJsonDataErr(0, null, "验证失败");
+            }
+        }
+
+        [HttpPost]
+        public HttpResponseMessage GetIQCinfo(JObject obj)
+        {
+            string str = JsonConvert.SerializeObject(obj);
+            dynamic v = JsonConvert.DeserializeObject(str);
+            string User_Token = v.User_Token;
+            string UNO = v.UNO;
+            string GROUP_NO = v.GROUP_NO;
+            string ITEM_ID = v.ITEM_ID;
+            string INSTR_ID = v.INSTR_ID;
+            string INSTR_SN = v.INSTR_SN;
+            string REA_ID = v.REA_ID;
+            string QC_DATE=v.QC_DATE;
+            string IQC_TYPE = v.IQC_TYPE;
+
+            string uid = CommFun.GetDecryptString(UNO);
+
+            if (UserSession.ISLogin(User_Token, uid, "13", "0"))
+            {
+                return QComm.ToJsonData(TB_YDYCompare.GetIQCinfo(uid, GROUP_NO, ITEM_ID, INSTR_ID, INSTR_SN, REA_ID, QC_DATE, IQC_TYPE));
+            }
+            else
+            {
+                return QComm.ToJsonDataErr(0, null, "验证失败");
+            }
+        }
+        [HttpPost]
+        public async Task<HttpResponseMessage> LoadLinearData(JObject obj)
+        {
+            return QComm.ToJsonData(await TB_YDYCompare.LoadLinearData(obj));
+        }
+
+        [HttpPost]
+        public HttpResponseMessage GetOtherQcsystem(JObject obj)
+        {
+            return QComm.ToJsonData(TB_YDYCompare.GetOtherLabSystemInfo(obj));
+        }
+
+        [HttpGet]
+        public HttpResponseMessage Get_YDY_LoadQcDateRangeData(string labNo, string startDate, string endDate, string itemId, string instrId, string reaId, string lotSubNo,string group_no,string instr_sn)
+        {
+            return QComm.ResponseJson(1,
+                 CommFun.DataTableToJson(
+                     QcData.LoadQcValue(labNo, Convert.ToDateTime(startDate), Convert.ToDateTime(endDate), itemId,
+                         instrId, reaId, lotSubNo,group_no,instr_sn, true)), "验证成功");
+        }
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using GalvoZa.WebApiCom;
+ 
+ 
+using GalvoZa.WebApiServer;
+
+namespace GalvoZa.Controllers
+{
+    /// <summary>
+    /// YDY核对报告接口
+    /// </summary>
+    public partial class YDYCompareController : ApiController
+    {
+        #region 以下是核对报告部分接口
+        /// <summary>
+        /// 获取核对记录 
+        /// </summary>
+        /// <returns></returns>
+        [HttpPost]
+        public HttpResponseMessage GetLabSystem2024(JObject obj)
+        {
+            string jStr = JsonConvert.SerializeObject(obj);
+            dynamic jo = JsonConvert.DeserializeObject<dynamic>(jStr);
+
+            string provider = jo.PROVIDER;
+            string User_Token = jo.User_Token;
+            string uno = CommFun.GetDecryptString((string)jo.UNO);
+
+            //判断是否登录超时
+            if (UserSession.ISLogin(User_Token, uno, "13", "0"))
+            {
+                return GalvoZa.WebApiCom.QComm.ToJsonData(TB_YDYCompare.GetLabSystem2024(uno, provider));
+            }
+            return GalvoZa.WebApiCom.QComm.ToJsonDataErr(0, null, "验证失败");
+        }
+
+        //获取PDF文件
+        [HttpGet]
+        public HttpResponseMessage DownLoadPdf_Simple(string User_Token, string UNO, string filename, string LAB_NO)
+        {
+            try
+            {
+                string uno = CommFun.GetDecryptString(UNO);
+
+                //判断是否登录超时
+                if (UserSession.ISLogin(User_Token, uno, "13", "0"))
+                {
+                    if (LAB_NO == null || LAB_NO == "null" || LAB_NO == "") LAB_NO = uno;
+
+                    string fn = System.IO.Path.Combine(HttpContext.Current.Server.MapPath("../../Data/Report/"), filename);
+
+                    FileStream fileStream = new FileStream(fn, FileMode.Open);
+
+                    HttpResponseMessage resultMsg = new HttpResponseMessage(HttpStatusCode.OK);
+                    resultMsg.Content = new StreamContent(fileStream);
+                    resultMsg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                    resultMsg.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+                    {
+                        FileName = filename
+                    };
+                    return resultMsg;
+                }
+                return new HttpResponseMessage(HttpStatusCode.NoContent);
+            }
+            catch (Exception)
+            {
+                return new HttpResponseMessage(HttpStatusCode.NoContent);
+            }
+        }
+
+        [HttpPost]
+        public async Task<HttpResponseMessage> GetFangCheng202506(JObject obj)
+        {
+            var response = TB_COMPARE_QCSYSTEM.GetFangCheng202506(obj);
+            return QComm.ToJsonData(response);
+        }
+        #endregion
+    }
+}
