@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GalvoZa.Controllers
 {
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
         [HttpPost]
         public HttpResponseMessage GetChartPointLab(JObject obj)

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GalvoZa.Controllers
 {
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
         [HttpGet]
         public HttpResponseMessage YDYLabPwd(string LAB_NO)

@@ -19,7 +19,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GalvoZa.Controllers
 {
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
         #region   验证双扰动线性
 
@@ -226,10 +226,5 @@ namespace GalvoZa.Controllers
             }
         }
         #endregion
-
-        private static string SqlText(string value)
-        {
-            return (value ?? "").Replace("'", "''");
-        }
     }
 }

@@ -10,7 +10,7 @@ using GalvoZa.WebApiCom;
 
 namespace GalvoZa.Controllers
 {
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
 
         [HttpPost]

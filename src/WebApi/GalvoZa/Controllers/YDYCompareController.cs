@@ -7,7 +7,7 @@ using GalvoZa.WebApiServer;
 
 namespace GalvoZa.Controllers
 {
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
         //获取列表数据
         [HttpPost]

@@ -18,7 +18,7 @@ namespace GalvoZa.Controllers
     /// <summary>
     /// 能力验证前置条件
     /// </summary>
-    public class YDYCompareController : ApiController
+    public partial class YDYCompareController : ApiController
     {
         /// <summary>
         /// 获取质控指标

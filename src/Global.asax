@@ -1,0 +1,1 @@
+<%@ Application Inherits="GalvoZa.WebApiApplication" Language="C#" %>

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace GalvoZa.WebApiServer
+{
+    public static partial class TB_PLAN_INFO
+    {
+        public static string LoadPlanAndItemInfo(string plan, string flag) { throw new NotImplementedException(); }
+        public static string LoadRepeatTestNum(string provider) { throw new NotImplementedException(); }
+        public static string LoadPlanInfo(string keyword, string uno, string status) { throw new NotImplementedException(); }
+        public static string RemovePlanInfo(string plan, string labnos, string flag) { throw new NotImplementedException(); }
+        public static string TongPlanInfo(string plan, string flag) { throw new NotImplementedException(); }
+        public static string SavePlanInfo(string planinfo, string iteminfo, string yangbenhao, string isEdit, string planno, string isrand, string supperProvider) { throw new NotImplementedException(); }
+        public static string LoadPlanVsLab(string uno, string plan, string planProvider) { throw new NotImplementedException(); }
+        public static string SetPlanVsLab(string plan, string labnos, string startLab) { throw new NotImplementedException(); }
+        public static string RemovePlanVsLab(string plan, string labno) { throw new NotImplementedException(); }
+        public static string LoadSubmitReultLab(string plan, string flag) { throw new NotImplementedException(); }
+        public static string CheckPlanYangBenHao(string plan, string yangbenhao) { throw new NotImplementedException(); }
+        public static string CheckLABYangBenHao(string plan, string ybno) { throw new NotImplementedException(); }
+        public static string SaveLabResult(string uno, string plan, string itemInfo, string ybdata) { throw new NotImplementedException(); }
+        public static string submitLABResult(string uno, string plan, string itemInfo, string ybdata) { throw new NotImplementedException(); }
+    }
+    public static partial class TB_COMPARE_PLAN_INFO
+    {
+        public static string GetLabReportInfo(string keyword, string uno, string planProvider) { throw new NotImplementedException(); }
+        public static string LoadLabsubmitPlan(JObject obj) { throw new NotImplementedException(); }
+    }
+    public static partial class TB_YDYCompare
+    {
+        public static string LoadLabItemQcSystem(string uno, string plan, string item) { throw new NotImplementedException(); }
+        public static string Get_YDY_LABCompareResult(string uno, string plan, string provider) { throw new NotImplementedException(); }
+        public static DataTable LoadPlanByLab(string uno) { throw new NotImplementedException(); }
+        public static DataTable LoadItemByPlan(string plan) { throw new NotImplementedException(); }
+        public static DataTable LoadLabByPlan(string plan, string item) { throw new NotImplementedException(); }
+        public static DataTable LoadCompareData(string plan, string lab, string item) { throw new NotImplementedException(); }
+        public static DataTable LoadSystem(string plan, string lab, string item) { throw new NotImplementedException(); }
+        public static DataTable LoadLotSubNo(string plan, string lab, string item) { throw new NotImplementedException(); }
+        public static string GetLabSystem(string uno, string provider) { throw new NotImplementedException(); }
+        public static string GetLabSystem2024(string uno, string provider) { throw new NotImplementedException(); }
+        public static string GetIQCinfo(string uno, string group, string item, string instr, string instrSn, string rea, string qcDate, string iqcType) { throw new NotImplementedException(); }
+        public static string GetOtherLabSystemInfo(JObject obj) { throw new NotImplementedException(); }
+        public static string LoadBanner(string provider) { throw new NotImplementedException(); }
+        public static string getLAbCompareInfo(JObject obj) { throw new NotImplementedException(); }
+        public static string GetLabBehaviorForDeskTop(string uno, string group, string item, string instr, string rea, string iqcType) { throw new NotImplementedException(); }
+        public static Task<string> LoadLinearData(JObject obj) { throw new NotImplementedException(); }
+        public static DataTable Get_YDY_CompareLABInfo(string item, string plan) { throw new NotImplementedException(); }
+        public static DataTable GetLabSystemByITEM_ID(string item, string qcDate, string plan) { throw new NotImplementedException(); }
+        public static DataTable Get_YDY_CompareLABInfoNew(string lab, string item, string provider) { throw new NotImplementedException(); }
+        public static Tuple<DataTable, string> GetLabSystemByITEM_IDNew(string item, string qcDate, string supperProvider, string plan) { throw new NotImplementedException(); }
+        public static Task calcFangCheng(string lab, string provider, string token, string uno, string qcDate, string item) { throw new NotImplementedException(); }
+        public static Task checkQCData(string lab, string provider, string token, string uno, string qcDate, string item) { throw new NotImplementedException(); }
+        public static Task<string> getallfangcheng(string lab, string provider, string token, string uno, string start, string end, string group, string item, string instr, string instrSn, string rea) { throw new NotImplementedException(); }
+    }
+    public static partial class TB_COMPARE_QCSYSTEM
+    {
+        public static DataSet GetLabQcSystem(JObject obj) { throw new NotImplementedException(); }
+        public static string GetFangCheng(JObject obj) { throw new NotImplementedException(); }
+        public static string GetFangCheng202506(JObject obj) { throw new NotImplementedException(); }
+    }
+    public static partial class TB_HRSET
+    {
+        public static DataTable GetValue(string parentType, string provider) { throw new NotImplementedException(); }
+        public static string LoadTEAByItem(string item, string provider) { throw new NotImplementedException(); }
+        public static string SaveSet(string parentType, string itemInfo, string itemInfoFxp, string uno) { throw new NotImplementedException(); }
+        public static string LoadHRSetAllInfo(string uno) { throw new NotImplementedException(); }
+        public static string LoadHRSetInfo(string parentType, string planProvider) { throw new NotImplementedException(); }
+        public static string SaveTea(string model, string planProvider) { throw new NotImplementedException(); }
+        public static string RemoveTea(string teaId, string item, string rowIndex, string uno) { throw new NotImplementedException(); }
+        public static string LoadUserTea(string uno) { throw new NotImplementedException(); }
+        public static string LoadQCSetFxp(string planProvider) { throw new NotImplementedException(); }
+        public static string GetItemInfo_YDY_Tea(string item) { throw new NotImplementedException(); }
+        public static string GetTea_matrix() { throw new NotImplementedException(); }
+    }
+    public static partial class TB_ITEM_CENTER
+    {
+        public static string GetClassAndItemInfo_YDY(string uno) { throw new NotImplementedException(); }
+        public static string GetClassAndItemInfo_YDY_Simple(string uno) { throw new NotImplementedException(); }
+        public static string GetClassAndItemAndMatrix() { throw new NotImplementedException(); }
+    }
+    public static class TB_Set_Menu { public static string GetMenu(JObject obj) { throw new NotImplementedException(); } }
+    public static class TB_USER { public static string GetUSER(JObject obj) { throw new NotImplementedException(); } }
+    public static partial class QcData
+    {
+        public static DataTable LoadQcDayMean(string lab, string date, string lotSubNos, string item, string instr, string rea) { throw new NotImplementedException(); }
+        public static DataTable LoadQcValue(string lab, DateTime start, DateTime end, string item, string instr, string rea, string lotSubNo, string group, string instrSn, bool flag) { throw new NotImplementedException(); }
+    }
+    public static partial class Linear
+    {
+        public static object GetDemingQcRange(List<double[]> fromLabs, List<double[]> toLabs, List<double[]> qcMean1, List<double[]> qcMean2) { throw new NotImplementedException(); }
+    }
+    public class ValClassInput
+    {
+        public DataTable Val_Data { get; set; }
+        public string Li_Qun { get; set; }
+        public string Zhi_Xin_Qu_Jian { get; set; }
+        public string Tea_P { get; set; }
+        public string Tea_A { get; set; }
+        public string Allow_JMD { get; set; }
+        public string Allow_ZQD { get; set; }
+        public string Line_Kind { get; set; }
+    }
+    public class ValClassOutput { public object Result { get; set; } }
+    public static partial class LineValidate
+    {
+        public static void getValResult(ValClassInput input, out ValClassOutput output) { throw new NotImplementedException(); }
+    }
+    public static partial class DataSummary
+    {
+        public static bool ValidateLab(string lab, string qcDate, string item, string instr, string rea, string lotSubNo, string group, string instrSn, string supperProvider, int day, int num, int jmdpgNum, int jmdpgCv) { throw new NotImplementedException(); }
+        public static Tuple<double[], double[]> GetQcData(string lab, string date, string lot, string item, string instr, string rea, string group, string instrSn, string provider) { throw new NotImplementedException(); }
+        public static Tuple<List<double[]>, List<double[]>, string, List<string>> GetSampleData(string plan, string lab, string date, string item, string instr, string rea, string provider) { throw new NotImplementedException(); }
+        public static Tuple<double[], double[]> GetLineData(string lab, string date, string item, string instr, string rea, string provider) { throw new NotImplementedException(); }
+        public static Tuple<double, double, double, double> MutualCalc(Tuple<double[], double[]> qc1, Tuple<List<double[]>, List<double[]>> samples1, string unit, Tuple<double[], double[]> line1, Tuple<double[], double[]> qc2, Tuple<List<double[]>, List<double[]>> samples2, Tuple<double[], double[]> line2) { throw new NotImplementedException(); }
+    }
+    public partial class YDYLineAndFangCheng
+    {
+        public Task<Tuple<string, string, string, string, List<string>, List<string>>> YDYLine(JObject obj) { throw new NotImplementedException(); }
+    }
+    public class ReportModel { }
+    public partial class PlanReport
+    {
+        public Task<string> GetPlanReport(JObject obj) { throw new NotImplementedException(); }
+        public Task<string> GetPlanReport_2(JObject obj) { throw new NotImplementedException(); }
+        public static string SavePic(JObject obj) { throw new NotImplementedException(); }
+        public static Task<HttpResponseMessage> CreatePlanReportData(List<ReportModel> models) { throw new NotImplementedException(); }
+    }
+}
+
+namespace GalvoZa.WebIQC
+{
+    public static partial class COMPARE_REPORT
+    {
+        public static string CreatePdf(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ_New(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ_Three(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ_LJ(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ_LJ_New(JObject obj) { throw new NotImplementedException(); }
+        public static string CreatePdf_ZJ_LJ_Three(JObject obj) { throw new NotImplementedException(); }
+        public static string SavePic(JObject obj) { throw new NotImplementedException(); }
+        public static string GetReportedLABInfo(JObject obj) { throw new NotImplementedException(); }
+    }
+}
