@@ -3,6 +3,8 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GalvoZa.Tests
 {
     /// <summary>

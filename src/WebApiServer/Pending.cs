@@ -7,32 +7,8 @@ using Newtonsoft.Json.Linq;
 
 namespace GalvoZa.WebApiServer
 {
-    public static partial class TB_PLAN_INFO
-    {
-        public static string LoadPlanAndItemInfo(string plan, string flag) { throw new NotImplementedException(); }
-        public static string LoadRepeatTestNum(string provider) { throw new NotImplementedException(); }
-        public static string LoadPlanInfo(string keyword, string uno, string status) { throw new NotImplementedException(); }
-        public static string RemovePlanInfo(string plan, string labnos, string flag) { throw new NotImplementedException(); }
-        public static string TongPlanInfo(string plan, string flag) { throw new NotImplementedException(); }
-        public static string SavePlanInfo(string planinfo, string iteminfo, string yangbenhao, string isEdit, string planno, string isrand, string supperProvider) { throw new NotImplementedException(); }
-        public static string LoadPlanVsLab(string uno, string plan, string planProvider) { throw new NotImplementedException(); }
-        public static string SetPlanVsLab(string plan, string labnos, string startLab) { throw new NotImplementedException(); }
-        public static string RemovePlanVsLab(string plan, string labno) { throw new NotImplementedException(); }
-        public static string LoadSubmitReultLab(string plan, string flag) { throw new NotImplementedException(); }
-        public static string CheckPlanYangBenHao(string plan, string yangbenhao) { throw new NotImplementedException(); }
-        public static string CheckLABYangBenHao(string plan, string ybno) { throw new NotImplementedException(); }
-        public static string SaveLabResult(string uno, string plan, string itemInfo, string ybdata) { throw new NotImplementedException(); }
-        public static string submitLABResult(string uno, string plan, string itemInfo, string ybdata) { throw new NotImplementedException(); }
-    }
-    public static partial class TB_COMPARE_PLAN_INFO
-    {
-        public static string GetLabReportInfo(string keyword, string uno, string planProvider) { throw new NotImplementedException(); }
-        public static string LoadLabsubmitPlan(JObject obj) { throw new NotImplementedException(); }
-    }
     public static partial class TB_YDYCompare
     {
-        public static string LoadLabItemQcSystem(string uno, string plan, string item) { throw new NotImplementedException(); }
-        public static string Get_YDY_LABCompareResult(string uno, string plan, string provider) { throw new NotImplementedException(); }
         public static DataTable LoadPlanByLab(string uno) { throw new NotImplementedException(); }
         public static DataTable LoadItemByPlan(string plan) { throw new NotImplementedException(); }
         public static DataTable LoadLabByPlan(string plan, string item) { throw new NotImplementedException(); }
