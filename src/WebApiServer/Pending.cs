@@ -37,28 +37,6 @@ namespace GalvoZa.WebApiServer
         public static string GetFangCheng(JObject obj) { throw new NotImplementedException(); }
         public static string GetFangCheng202506(JObject obj) { throw new NotImplementedException(); }
     }
-    public static partial class TB_HRSET
-    {
-        public static DataTable GetValue(string parentType, string provider) { throw new NotImplementedException(); }
-        public static string LoadTEAByItem(string item, string provider) { throw new NotImplementedException(); }
-        public static string SaveSet(string parentType, string itemInfo, string itemInfoFxp, string uno) { throw new NotImplementedException(); }
-        public static string LoadHRSetAllInfo(string uno) { throw new NotImplementedException(); }
-        public static string LoadHRSetInfo(string parentType, string planProvider) { throw new NotImplementedException(); }
-        public static string SaveTea(string model, string planProvider) { throw new NotImplementedException(); }
-        public static string RemoveTea(string teaId, string item, string rowIndex, string uno) { throw new NotImplementedException(); }
-        public static string LoadUserTea(string uno) { throw new NotImplementedException(); }
-        public static string LoadQCSetFxp(string planProvider) { throw new NotImplementedException(); }
-        public static string GetItemInfo_YDY_Tea(string item) { throw new NotImplementedException(); }
-        public static string GetTea_matrix() { throw new NotImplementedException(); }
-    }
-    public static partial class TB_ITEM_CENTER
-    {
-        public static string GetClassAndItemInfo_YDY(string uno) { throw new NotImplementedException(); }
-        public static string GetClassAndItemInfo_YDY_Simple(string uno) { throw new NotImplementedException(); }
-        public static string GetClassAndItemAndMatrix() { throw new NotImplementedException(); }
-    }
-    public static class TB_Set_Menu { public static string GetMenu(JObject obj) { throw new NotImplementedException(); } }
-    public static class TB_USER { public static string GetUSER(JObject obj) { throw new NotImplementedException(); } }
     public static partial class QcData
     {
         public static DataTable LoadQcDayMean(string lab, string date, string lotSubNos, string item, string instr, string rea) { throw new NotImplementedException(); }

@@ -25,6 +25,17 @@ namespace GalvoZa.WebApiServer
             return CommFun.ResponseDataJson("1", dt, msg);
         }
 
+        /// <summary>
+        /// 多个表以名称放入data：OkTables("plan", dt1, "item", dt2)
+        /// </summary>
+        public static string OkTables(params object[] nameAndTables)
+        {
+            var data = new JObject();
+            for (int i = 0; i < nameAndTables.Length; i += 2)
+                data[(string)nameAndTables[i]] = JArray.FromObject(nameAndTables[i + 1]);
+            return CommFun.ResponseJson("1", data.ToString(Newtonsoft.Json.Formatting.None), "获取成功！");
+        }
+
         public static string Fail(string msg)
         {
             return CommFun.ResponseDataJson("0", null, msg);

@@ -22,13 +22,9 @@ namespace GalvoZa.WebApiServer
         public static string LoadPlanAndItemInfo(string plan, string flag)
         {
             if (!PlanExists(plan)) return Fail("计划不存在！");
-            var ds = new JObject
-            {
-                ["plan"] = JArray.FromObject(Query("select * from TB_COMPARE_PLAN_INFO where PLAN_NO=@p0", plan)),
-                ["item"] = JArray.FromObject(Query("select t1.ITEM_ID,t2.ITEM_ECODE,t2.ITEM_CNAME,t2.ITEM_UNIT from TB_COMPARE_PLAN_ITEM t1,qccenter.dbo.TB_ITEM_CENTER t2 where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan)),
-                ["yangbenhao"] = JArray.FromObject(Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 order by YANGBENHAO", plan))
-            };
-            return "{\"status\":\"1\",\"data\":" + ds.ToString(Newtonsoft.Json.Formatting.None) + ",\"msg\":\"获取成功！\"}";
+            return OkTables("plan", Query("select * from TB_COMPARE_PLAN_INFO where PLAN_NO=@p0", plan),
+                "item", Query("select t1.ITEM_ID,t2.ITEM_ECODE,t2.ITEM_CNAME,t2.ITEM_UNIT from TB_COMPARE_PLAN_ITEM t1,qccenter.dbo.TB_ITEM_CENTER t2 where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan),
+                "yangbenhao", Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 order by YANGBENHAO", plan));
         }
 
         /// <summary>
