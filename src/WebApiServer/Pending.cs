@@ -9,12 +9,6 @@ namespace GalvoZa.WebApiServer
 {
     public static partial class TB_YDYCompare
     {
-        public static DataTable LoadPlanByLab(string uno) { throw new NotImplementedException(); }
-        public static DataTable LoadItemByPlan(string plan) { throw new NotImplementedException(); }
-        public static DataTable LoadLabByPlan(string plan, string item) { throw new NotImplementedException(); }
-        public static DataTable LoadCompareData(string plan, string lab, string item) { throw new NotImplementedException(); }
-        public static DataTable LoadSystem(string plan, string lab, string item) { throw new NotImplementedException(); }
-        public static DataTable LoadLotSubNo(string plan, string lab, string item) { throw new NotImplementedException(); }
         public static string GetLabSystem(string uno, string provider) { throw new NotImplementedException(); }
         public static string GetLabSystem2024(string uno, string provider) { throw new NotImplementedException(); }
         public static string GetIQCinfo(string uno, string group, string item, string instr, string instrSn, string rea, string qcDate, string iqcType) { throw new NotImplementedException(); }
@@ -36,31 +30,6 @@ namespace GalvoZa.WebApiServer
         public static DataSet GetLabQcSystem(JObject obj) { throw new NotImplementedException(); }
         public static string GetFangCheng(JObject obj) { throw new NotImplementedException(); }
         public static string GetFangCheng202506(JObject obj) { throw new NotImplementedException(); }
-    }
-    public static partial class QcData
-    {
-        public static DataTable LoadQcDayMean(string lab, string date, string lotSubNos, string item, string instr, string rea) { throw new NotImplementedException(); }
-        public static DataTable LoadQcValue(string lab, DateTime start, DateTime end, string item, string instr, string rea, string lotSubNo, string group, string instrSn, bool flag) { throw new NotImplementedException(); }
-    }
-    public static partial class Linear
-    {
-        public static object GetDemingQcRange(List<double[]> fromLabs, List<double[]> toLabs, List<double[]> qcMean1, List<double[]> qcMean2) { throw new NotImplementedException(); }
-    }
-    public class ValClassInput
-    {
-        public DataTable Val_Data { get; set; }
-        public string Li_Qun { get; set; }
-        public string Zhi_Xin_Qu_Jian { get; set; }
-        public string Tea_P { get; set; }
-        public string Tea_A { get; set; }
-        public string Allow_JMD { get; set; }
-        public string Allow_ZQD { get; set; }
-        public string Line_Kind { get; set; }
-    }
-    public class ValClassOutput { public object Result { get; set; } }
-    public static partial class LineValidate
-    {
-        public static void getValResult(ValClassInput input, out ValClassOutput output) { throw new NotImplementedException(); }
     }
     public static partial class DataSummary
     {
