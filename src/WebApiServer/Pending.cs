@@ -9,14 +9,6 @@ namespace GalvoZa.WebApiServer
 {
     public static partial class TB_YDYCompare
     {
-        public static string GetLabSystem(string uno, string provider) { throw new NotImplementedException(); }
-        public static string GetLabSystem2024(string uno, string provider) { throw new NotImplementedException(); }
-        public static string GetIQCinfo(string uno, string group, string item, string instr, string instrSn, string rea, string qcDate, string iqcType) { throw new NotImplementedException(); }
-        public static string GetOtherLabSystemInfo(JObject obj) { throw new NotImplementedException(); }
-        public static string LoadBanner(string provider) { throw new NotImplementedException(); }
-        public static string getLAbCompareInfo(JObject obj) { throw new NotImplementedException(); }
-        public static string GetLabBehaviorForDeskTop(string uno, string group, string item, string instr, string rea, string iqcType) { throw new NotImplementedException(); }
-        public static Task<string> LoadLinearData(JObject obj) { throw new NotImplementedException(); }
         public static DataTable Get_YDY_CompareLABInfo(string item, string plan) { throw new NotImplementedException(); }
         public static DataTable GetLabSystemByITEM_ID(string item, string qcDate, string plan) { throw new NotImplementedException(); }
         public static DataTable Get_YDY_CompareLABInfoNew(string lab, string item, string provider) { throw new NotImplementedException(); }
@@ -27,7 +19,6 @@ namespace GalvoZa.WebApiServer
     }
     public static partial class TB_COMPARE_QCSYSTEM
     {
-        public static DataSet GetLabQcSystem(JObject obj) { throw new NotImplementedException(); }
         public static string GetFangCheng(JObject obj) { throw new NotImplementedException(); }
         public static string GetFangCheng202506(JObject obj) { throw new NotImplementedException(); }
     }
