@@ -11,16 +11,9 @@ namespace GalvoZa.WebApiServer
     {
         public static DataTable Get_YDY_CompareLABInfo(string item, string plan) { throw new NotImplementedException(); }
         public static DataTable GetLabSystemByITEM_ID(string item, string qcDate, string plan) { throw new NotImplementedException(); }
-        public static DataTable Get_YDY_CompareLABInfoNew(string lab, string item, string provider) { throw new NotImplementedException(); }
-        public static Tuple<DataTable, string> GetLabSystemByITEM_IDNew(string item, string qcDate, string supperProvider, string plan) { throw new NotImplementedException(); }
-        public static Task calcFangCheng(string lab, string provider, string token, string uno, string qcDate, string item) { throw new NotImplementedException(); }
-        public static Task checkQCData(string lab, string provider, string token, string uno, string qcDate, string item) { throw new NotImplementedException(); }
-        public static Task<string> getallfangcheng(string lab, string provider, string token, string uno, string start, string end, string group, string item, string instr, string instrSn, string rea) { throw new NotImplementedException(); }
     }
     public static partial class TB_COMPARE_QCSYSTEM
     {
-        public static string GetFangCheng(JObject obj) { throw new NotImplementedException(); }
-        public static string GetFangCheng202506(JObject obj) { throw new NotImplementedException(); }
     }
     public static partial class DataSummary
     {
@@ -29,10 +22,6 @@ namespace GalvoZa.WebApiServer
         public static Tuple<List<double[]>, List<double[]>, string, List<string>> GetSampleData(string plan, string lab, string date, string item, string instr, string rea, string provider) { throw new NotImplementedException(); }
         public static Tuple<double[], double[]> GetLineData(string lab, string date, string item, string instr, string rea, string provider) { throw new NotImplementedException(); }
         public static Tuple<double, double, double, double> MutualCalc(Tuple<double[], double[]> qc1, Tuple<List<double[]>, List<double[]>> samples1, string unit, Tuple<double[], double[]> line1, Tuple<double[], double[]> qc2, Tuple<List<double[]>, List<double[]>> samples2, Tuple<double[], double[]> line2) { throw new NotImplementedException(); }
-    }
-    public partial class YDYLineAndFangCheng
-    {
-        public Task<Tuple<string, string, string, string, List<string>, List<string>>> YDYLine(JObject obj) { throw new NotImplementedException(); }
     }
     public class ReportModel { }
     public partial class PlanReport

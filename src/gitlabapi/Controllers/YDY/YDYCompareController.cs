@@ -71,7 +71,7 @@ namespace GalvoZa.Controllers
                 string supper_provider = dtplan.Rows[0]["supper_provider"].ToString();
                 string msg = "";
                 string linedata = "[]";
-                string fangchengmsg = "";
+                string fangchengmsg = "[]";
                 string sysnums = "";
                 YDYLineAndFangCheng lineandfangcheng = new YDYLineAndFangCheng();
                 string s = "";
