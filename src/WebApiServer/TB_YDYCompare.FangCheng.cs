@@ -26,6 +26,23 @@ namespace GalvoZa.WebApiServer
         }
 
         /// <summary>
+        /// 计划中该项目当天有质控数据的检测系统
+        /// </summary>
+        public static DataTable GetLabSystemByITEM_ID(string item, string qcDate, string plan)
+        {
+            return GetLabSystemByITEM_IDNew(item, qcDate, "", plan).Item1;
+        }
+
+        /// <summary>
+        /// 计划中已提交结果的实验室
+        /// </summary>
+        public static DataTable Get_YDY_CompareLABInfo(string item, string plan)
+        {
+            return Query(@"select t1.LAB_NO,t2.LAB_NAME,t1.PLAN_NO from TB_COMPARE_PLAN_VS_LAB t1,qccenter.dbo.tb_lab_info t2,TB_COMPARE_PLAN_ITEM t3
+where t1.LAB_NO=t2.LAB_NO and t3.PLAN_NO=t1.PLAN_NO and t1.STATUS='1' and t1.PLAN_NO=@p0 and t3.ITEM_ID=@p1 order by t1.LAB_NO", plan ?? "", item ?? "");
+        }
+
+        /// <summary>
         /// 提供者含该项目的计划中已提交结果的实验室
         /// </summary>
         public static DataTable Get_YDY_CompareLABInfoNew(string lab, string item, string provider)
