@@ -8,7 +8,7 @@ create table tb_rea_center (REA_ID varchar(20) primary key, REA_CNAME nvarchar(1
 create table TB_MATRIX (MATRIX_ID varchar(20) primary key, MATRIX_NAME nvarchar(50));
 -- 室内质控结果（来自各实验室系统）
 create table TB_IQC_RESULT (LAB_NO varchar(20), ITEM_ID varchar(20), INSTR_ID varchar(20), REA_ID varchar(20), INSTR_SN varchar(50) default '',
-  GROUP_NO varchar(20), LOT_SUB_NO varchar(20), QC_DATE varchar(10), QC_TIME varchar(8), QC_VALUE real);
+  GROUP_NO varchar(20), LOT_SUB_NO varchar(20), QC_DATE varchar(10), QC_TIME varchar(8), QC_VALUE float);
 -- biduidb
 create table TB_USER (LOGINNAME varchar(20) primary key, USER_NAME nvarchar(50), LAB_NO varchar(20), ROLE varchar(20));
 create table TB_COMPARE_PLAN_INFO (PLAN_NO varchar(30) primary key, PLAN_NAME nvarchar(100), PLAN_PROVIDE varchar(20), SUPPER_PROVIDER varchar(20),
@@ -17,7 +17,7 @@ create table TB_COMPARE_PLAN_INFO (PLAN_NO varchar(30) primary key, PLAN_NAME nv
 create table TB_COMPARE_PLAN_ITEM (PLAN_NO varchar(30), ITEM_ID varchar(20));
 create table TB_COMPARE_PLAN_YBH (PLAN_NO varchar(30), YANGBENHAO varchar(30));
 create table TB_COMPARE_PLAN_VS_LAB (PLAN_NO varchar(30), LAB_NO varchar(20), START_LAB varchar(20), STATUS varchar(1) default '0', CREATE_DATE varchar(19));
-create table TB_COMPARE_LAB_RESULT (PLAN_NO varchar(30), LAB_NO varchar(20), ITEM_ID varchar(20), lot_no varchar(30), qcresult real,
+create table TB_COMPARE_LAB_RESULT (PLAN_NO varchar(30), LAB_NO varchar(20), ITEM_ID varchar(20), lot_no varchar(30), qcresult float,
   STATUS varchar(1) default '0', CREATE_DATE varchar(19));
 create table TB_COMPARE_QCSYSTEM (PLAN_NO varchar(30), LAB_NO varchar(20), ITEM_ID varchar(20), INSTR_ID varchar(20), REA_ID varchar(20),
   INSTR_SN varchar(50) default '', GROUP_NO varchar(20), GROUP_NAME nvarchar(50), SYS_LEVEL varchar(10), LAB_POSITION varchar(20),

@@ -533,7 +533,7 @@ namespace GalvoZa.Controllers
                 {
                     if (LAB_NO == null || LAB_NO == "null" || LAB_NO == "")
                         LAB_NO = _UNO;
-                    String path = HttpContext.Current.Server.MapPath("../../Data/Report/" + LAB_NO + "/" + LAB_NO + "_" + PLAN_NO + (filename == "" ? "" : "_" + filename) + "." + filetype);
+                    String path = HttpContext.Current.Server.MapPath("../../Data/Report/" + LAB_NO + "/" + LAB_NO + "_" + PLAN_NO + (string.IsNullOrEmpty(filename) ? "" : "_" + filename) + "." + filetype);
                     System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open);
                     HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK);
                     result.Content = new StreamContent(fs);

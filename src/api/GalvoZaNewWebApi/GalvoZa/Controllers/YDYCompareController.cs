@@ -72,7 +72,7 @@ namespace GalvoZa.Controllers
             dynamic json = JsonConvert.DeserializeObject(jsonstr);
             List<ReportModel> reportModels = new List<ReportModel>();
             string data = json.data;
-            return await PlanReport.CreatePlanReportData(reportModels);
+            return await PlanReport.CreatePlanReportData(JsonConvert.DeserializeObject<List<ReportModel>>(data ?? "") ?? reportModels);
         }
 
         /// <summary>
