@@ -66,10 +66,9 @@ namespace GalvoZa.WebApiServer
                 double sd = values.Count > 1 ? Math.Sqrt(values.Sum(v => (v - mean) * (v - mean)) / (values.Count - 1)) : 0;
                 levels.Add(new[] { Convert.ToDouble(r["value_10"]), mean, sd, values.Count });
             }
-            double mx = levels.Average(l => l[0]), my = levels.Average(l => l[1]);
-            double sxx = levels.Sum(l => (l[0] - mx) * (l[0] - mx)), syy = levels.Sum(l => (l[1] - my) * (l[1] - my));
-            double sxy = levels.Sum(l => (l[0] - mx) * (l[1] - my));
-            double slope = sxy / sxx, intercept = my - slope * mx;
+            double[] xs = levels.Select(l => l[0]).ToArray(), ys = levels.Select(l => l[1]).ToArray(), fit = Linear.LeastSquares(xs, ys);
+            double slope = fit[0], intercept = fit[1], mx = xs.Average(), my = ys.Average();
+            double sxx = xs.Sum(v => (v - mx) * (v - mx)), syy = ys.Sum(v => (v - my) * (v - my));
             var rows = levels.Select(l =>
             {
                 double fitted = slope * l[0] + intercept, tea = Math.Max(teaP * Math.Abs(fitted), teaA);
@@ -89,7 +88,7 @@ namespace GalvoZa.WebApiServer
                 Result = new
                 {
                     Line_Kind = input.Line_Kind, Slope = Math.Round(slope, 4), Intercept = Math.Round(intercept, 4),
-                    R = Math.Round(sxy / Math.Sqrt(sxx * syy), 6), Levels = rows, IsLinear = linear ? "Y" : "N", Conclusion = linear ? "线性通过" : "线性不通过"
+                    R = Math.Round(slope * Math.Sqrt(sxx / syy), 6), Levels = rows, IsLinear = linear ? "Y" : "N", Conclusion = linear ? "线性通过" : "线性不通过"
                 }
             };
         }

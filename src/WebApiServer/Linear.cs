@@ -23,6 +23,16 @@ namespace GalvoZa.WebApiServer
         }
 
         /// <summary>
+        /// 最小二乘直线 y=a·x+b，返回{a, b}（x无变化时a为0）
+        /// </summary>
+        public static double[] LeastSquares(double[] x, double[] y)
+        {
+            double mx = x.Average(), my = y.Average(), sxx = x.Sum(v => (v - mx) * (v - mx));
+            double slope = sxx == 0 ? 0 : x.Select((v, i) => (v - mx) * (y[i] - my)).Sum() / sxx;
+            return new[] { slope, my - slope * mx };
+        }
+
+        /// <summary>
         /// 由两实验室病人样本结果（每个样本的重复结果）做Deming回归，并把两实验室各质控子批号的日均值放到回归线上
         /// </summary>
         public static DemingRange GetDemingQcRange(List<double[]> fromLabs, List<double[]> toLabs, List<double[]> qcMean1, List<double[]> qcMean2)

@@ -58,8 +58,8 @@ namespace GalvoZa.WebApiServer
                 if (used.Length < 2) errline.Add(new JObject { ["errline"] = "有效质控水平不足2个，无法计算方程" });
                 else
                 {
-                    double mx = x.Average(), my = y.Average(), sxx = x.Sum(v => (v - mx) * (v - mx));
-                    double slope = sxx == 0 ? 0 : x.Select((v, i) => (v - mx) * (y[i] - my)).Sum() / sxx, intercept = my - slope * mx;
+                    double[] fit = Linear.LeastSquares(x, y);
+                    double slope = fit[0], intercept = fit[1];
                     if (slope <= 0) errline.Add(new JObject { ["errline"] = "方程斜率异常" });
                     fangcheng = slope.ToString("0.####") + "X" + (intercept < 0 ? "" : "+") + intercept.ToString("0.####");
                 }
