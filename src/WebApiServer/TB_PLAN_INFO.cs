@@ -16,6 +16,11 @@ namespace GalvoZa.WebApiServer
             return Query("select PLAN_NO from TB_COMPARE_PLAN_INFO where PLAN_NO=@p0 and DEL_SIGN='N'", plan ?? "").Rows.Count > 0;
         }
 
+        private static bool HasYangBenHao(string plan, string yangbenhao)
+        {
+            return Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 and YANGBENHAO=@p1", plan ?? "", yangbenhao ?? "").Rows.Count > 0;
+        }
+
         /// <summary>
         /// 计划及其项目、样本号
         /// </summary>
@@ -133,7 +138,7 @@ where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan));
         /// </summary>
         public static string CheckPlanYangBenHao(string plan, string yangbenhao)
         {
-            return Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 and YANGBENHAO=@p1", plan ?? "", yangbenhao ?? "").Rows.Count > 0
+            return HasYangBenHao(plan, yangbenhao)
                 ? Fail("样本号已存在！") : Ok(null, "样本号可用！");
         }
 
@@ -142,7 +147,7 @@ where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan));
         /// </summary>
         public static string CheckLABYangBenHao(string plan, string ybno)
         {
-            return Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 and YANGBENHAO=@p1", plan ?? "", ybno ?? "").Rows.Count > 0
+            return HasYangBenHao(plan, ybno)
                 ? Ok(null, "样本号正确！") : Fail("计划中没有该样本号！");
         }
 
@@ -156,7 +161,7 @@ where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan));
                 return Fail("结果已审批，不能修改！");
             JArray rows = JArray.Parse(string.IsNullOrEmpty(ybdata) ? "[]" : ybdata);
             foreach (JToken r in rows)
-                if (Query("select YANGBENHAO from TB_COMPARE_PLAN_YBH where PLAN_NO=@p0 and YANGBENHAO=@p1", plan, (string)r["YBNO"]).Rows.Count == 0)
+                if (!HasYangBenHao(plan, (string)r["YBNO"]))
                     return Fail("计划中没有样本号" + r["YBNO"] + "！");
             Exec("delete from TB_COMPARE_LAB_RESULT where PLAN_NO=@p0 and LAB_NO=@p1 and ITEM_ID=@p2", plan, uno, itemInfo ?? "");
             foreach (JToken r in rows)
