@@ -14,7 +14,9 @@ namespace GalvoZa.Tests
             Assert.Equal("0.9091X-1.8182", (string)chart["data"].Single(l => (string)l["LAB_NO"] == "102478")["fangcheng"]); // 102478 = 参考×1.1+2
             Assert.Equal("3", (string)chart["sysnums"]);
             Assert.Empty(chart["fangchengmsg"]);
-            Assert.Equal("2024-04-08当天没有符合条件的连线！", (string)Api.Post("/api/YDYCompare/GetChartPointLabNew", Chart("2024-04-08"))["msg"]);
+            var none = Api.Post("/api/YDYCompare/GetChartPointLabNew", Chart("2024-04-08"));
+            Assert.Equal("1", (string)none["status"]);
+            Assert.Empty(none["data"]);
             var report = Api.Post("/api/YDYCompare/GetChartPointLabNewReport", Chart("2024-04-06"));
             Assert.Equal("1X+0", (string)report["data"][0]["fangcheng"]);
             Assert.Equal("0", (string)Api.Post("/api/YDYCompare/GetChartPointLabNewReport", Chart("2024-04-08"))["status"]);
@@ -40,9 +42,13 @@ namespace GalvoZa.Tests
         [Fact]
         public void AllItemEquations_SavedAndShown()
         {
-            Assert.Equal("1", (string)Api.Post("/api/YDYCompare/GetAllLabSystemFangChengAllItem", new { PROVIDER = "102477", startdate = "2024-04-07", enddate = "2024-04-07" })["status"]);
-            var shown = Api.Post("/api/YDYCompare/showAllLabSystemFangCheng", new { PROVIDER = "102477", startdate = "2024-04-07", enddate = "2024-04-07" })["data"];
-            var row = shown.Single(r => (string)r["LAB_NO"] == "102479");
+            // 04-04没有质控，04-05只有102479有质控（参考实验室没有）
+            Assert.Equal("1", (string)Api.Post("/api/YDYCompare/GetAllLabSystemFangChengAllItem", new { PROVIDER = "102477", startdate = "2024-04-04", enddate = "2024-04-07" })["status"]);
+            var shown = Api.Post("/api/YDYCompare/showAllLabSystemFangCheng", new { PROVIDER = "102477", startdate = "2024-04-04", enddate = "2024-04-07" })["data"];
+            var rows = shown.Where(r => (string)r["LAB_NO"] == "102479").ToArray();
+            Assert.Equal(new[] { "2024-04-07", "2024-04-06", "2024-04-05" }, rows.Select(r => (string)r["QC_DATE"]));
+            Assert.Equal("2024-04-05参考实验室没有质控数据", (string)rows[2]["ErrMsg"]);
+            var row = rows[0];
             Assert.Equal("1.0526", (string)row["Slope"]);
             Assert.Equal("西门子Atellica", (string)row["INSTR_CNAME"]);
         }
@@ -67,7 +73,7 @@ namespace GalvoZa.Tests
             Assert.Equal("0.9091X-1.8182", (string)Api.Post("/api/YDYCompare/GetFangCheng202506", sys, Api.Uno478, "102478")["data"][0]["fangcheng"]);
             var noIqc = new { ITEM_ID = "1001", INSTR_ID = "I0078", REA_ID = "R002", QC_DATE = "2025-06-19", PLAN_NO = "P2024001", LOT_SUB_NO = "45802|45803" };
             Assert.Equal("2025-06-19没有换算方程！", (string)Api.Post("/api/YDYCompare/GetFangCheng", noIqc, Api.Uno478, "102478")["msg"]);
-            Assert.Equal("2025-06-19当天没有符合条件的连线！", (string)Api.Post("/api/YDYCompare/GetFangCheng202506", noIqc, Api.Uno478, "102478")["msg"]);
+            Assert.Equal("2025-06-19没有换算方程！", (string)Api.Post("/api/YDYCompare/GetFangCheng202506", noIqc, Api.Uno478, "102478")["msg"]);
         }
     }
 }

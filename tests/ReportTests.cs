@@ -61,9 +61,11 @@ namespace GalvoZa.Tests
             CompareTests.SampleResults();
             Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
             Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\"}", PLAN_PROVIDER = "" });
+            Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\",\"MATRIX_ID\":\"M02\"}", PLAN_PROVIDER = "" });
             var raw = Api.Post("/api/YDYCompare/getLabPlanReportData", new { PLAN_NO = "P2024001" }, Api.Uno478, "102478")["data"];
             Assert.Equal(60.0, (double)raw["result"][0]["BIAS"], 2); // 6.4 对 4
             Assert.Equal("不通过", (string)raw["summary"][0]["VERDICT"]);
+            Assert.Equal(4, (int)raw["summary"][0]["N"]); // 两个TEa只用一个，每个结果一行
             var converted = Api.Post("/api/YDYCompare/getLabPlanReportDataPinggu", new { PLAN_NO = "P2024001" }, Api.Uno478, "102478")["data"];
             Assert.Equal(4.0, (double)converted["result"][0]["CONVERTED"], 3); // 0.9091×6.4-1.8182
             Assert.Equal("通过", (string)converted["summary"][0]["VERDICT"]);

@@ -36,8 +36,10 @@ namespace GalvoZa.Tests
             var others = Post478("/api/YDYCompare/GetOtherQcsystem", new { PLAN_NO = "P2024001", ITEM_ID = "1001" })["data"];
             Assert.Equal(new[] { "102477", "102479" }, others.Select(o => (string)o["LAB_NO"]));
             var qc = Post478("/api/YDYCompare/GetLabQcSystem", new { QC_DATE = "2024-04-06" })["data"];
-            Assert.Single(qc["system"]);
+            Assert.Equal(4, qc["system"].Count()); // 同一检测系统在P2024001与P2025001中各一行，另有两台总蛋白仪器
+            Assert.Equal(new[] { 2, 2, 2, 2 }, qc["iqc"].Select(r => (int)r["N"]));
             Assert.Equal(13.0, (double)qc["iqc"][1]["MEAN"], 4);
+            Assert.Equal(new[] { "G2:SN9:72", "G3:SN8:61" }, qc["iqc"].Skip(2).Select(r => r["GROUP_NO"] + ":" + r["INSTR_SN"] + ":" + (double)r["MEAN"]).OrderBy(s => s));
             Assert.Equal("验证失败", (string)Api.Post("/api/YDYCompare/GetLabQcSystem", new { User_Token = "x", QC_DATE = "2024-04-06" })["msg"]);
         }
 

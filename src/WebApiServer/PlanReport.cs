@@ -47,14 +47,14 @@ and QC_DATE=(select max(QC_DATE) from TB_LAB_QC_DATE_FANGCHENG t2 where t2.PLAN_
 
         /// <summary>
         /// 实验室结果对参考实验室（计划的SUPPER_PROVIDER）同一样本结果的偏倚，按提供者的TEa判定；
-        /// 给出方程时先按方程换算再比较
+        /// 给出方程时先按方程换算再比较；提供者为该项目设了多个TEa（各基质）时，按TEA_ID取第一个
         /// </summary>
         public static List<ReportModel> Results(string plan, string lab, DataTable equations)
         {
             DataTable dt = Query(@"select t1.ITEM_ID,tm.ITEM_CNAME,t1.lot_no,t1.qcresult,t2.qcresult as REF_RESULT,te.TEA_VALUE,te.TEA_UNIT from TB_COMPARE_LAB_RESULT t1
 join TB_COMPARE_PLAN_INFO tp on tp.PLAN_NO=t1.PLAN_NO join qccenter.dbo.TB_ITEM_CENTER tm on tm.ITEM_ID=t1.ITEM_ID
 left join TB_COMPARE_LAB_RESULT t2 on t2.PLAN_NO=t1.PLAN_NO and t2.ITEM_ID=t1.ITEM_ID and t2.lot_no=t1.lot_no and t2.LAB_NO=tp.SUPPER_PROVIDER
-left join TB_TEA te on te.ITEM_ID=t1.ITEM_ID and te.PLAN_PROVIDER=tp.SUPPER_PROVIDER where t1.PLAN_NO=@p0 and t1.LAB_NO=@p1 order by t1.ITEM_ID,t1.lot_no", plan, lab);
+left join TB_TEA te on te.TEA_ID=(select min(TEA_ID) from TB_TEA t3 where t3.ITEM_ID=t1.ITEM_ID and t3.PLAN_PROVIDER=tp.SUPPER_PROVIDER) where t1.PLAN_NO=@p0 and t1.LAB_NO=@p1 order by t1.ITEM_ID,t1.lot_no", plan, lab);
             return dt.AsEnumerable().Select(r =>
             {
                 var m = new ReportModel { PLAN_NO = plan, LAB_NO = lab, ITEM_ID = r["ITEM_ID"].ToString(), ITEM_CNAME = r["ITEM_CNAME"].ToString(), lot_no = r["lot_no"].ToString(), qcresult = Convert.ToDouble(r["qcresult"]) };

@@ -75,15 +75,7 @@ values(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p7,@p8,@p9,@p10,@p11,getdate(),@p12,1)",
         {
             foreach (DataRow g in PlanGroups(provider, item).Rows)
             {
-                Tuple<string, string, string, string, System.Collections.Generic.List<string>, System.Collections.Generic.List<string>> line;
-                try
-                {
-                    line = await new YDYLineAndFangCheng().YDYLine(new JObject { ["PLAN_NO"] = g["PLAN_NO"].ToString(), ["ITEM_ID"] = item, ["QC_DATE"] = qcDate, ["GROUP_NO"] = g["GROUP_NO"].ToString() });
-                }
-                catch (Exception)
-                {
-                    continue; // 当天没有连线
-                }
+                var line = await new YDYLineAndFangCheng().YDYLine(new JObject { ["PLAN_NO"] = g["PLAN_NO"].ToString(), ["ITEM_ID"] = item, ["QC_DATE"] = qcDate, ["GROUP_NO"] = g["GROUP_NO"].ToString() });
                 JArray iqc = JArray.Parse(line.Item3);
                 foreach (JObject sys in JArray.Parse(line.Item2))
                 {

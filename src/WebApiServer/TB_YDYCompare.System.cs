@@ -117,7 +117,8 @@ from TB_COMPARE_PLAN_INFO t1 where t1.DEL_SIGN='N' and t1.SUPPER_PROVIDER=@p0 or
     public static partial class TB_COMPARE_QCSYSTEM
     {
         /// <summary>
-        /// 本实验室检测系统（可限计划）的质控指标：system表与iqc表（QC_DATE当天或IQC_TYPE为month时当月）
+        /// 本实验室检测系统（可限计划）的质控指标：system表与iqc表（QC_DATE当天或IQC_TYPE为month时当月，
+        /// 同一检测系统在多个计划中只统计一次，每个检测系统每个质控子批号一行）
         /// </summary>
         public static DataSet GetLabQcSystem(JObject obj)
         {
@@ -134,9 +135,9 @@ from TB_COMPARE_PLAN_INFO t1 where t1.DEL_SIGN='N' and t1.SUPPER_PROVIDER=@p0 or
             ds.Tables.Add(sys);
             DateTime[] range = TB_YDYCompare.IqcRange((string)obj["QC_DATE"], (string)obj["IQC_TYPE"]);
             DataTable values = Query("select * from qccenter.dbo.TB_IQC_RESULT where 1=0");
-            foreach (DataRow s in sys.Rows)
+            foreach (DataRow s in sys.DefaultView.ToTable(true, "ITEM_ID", "INSTR_ID", "REA_ID", "GROUP_NO", "INSTR_SN").Rows)
                 values.Merge(QcData.LoadQcValue(lab, range[0], range[1], s["ITEM_ID"].ToString(), s["INSTR_ID"].ToString(), s["REA_ID"].ToString(), "", s["GROUP_NO"].ToString(), s["INSTR_SN"].ToString(), true));
-            DataTable iqc = values.Rows.Count == 0 ? new DataTable() : QcData.Stats(values, "ITEM_ID", "INSTR_ID", "REA_ID", "LOT_SUB_NO");
+            DataTable iqc = values.Rows.Count == 0 ? new DataTable() : QcData.Stats(values, "ITEM_ID", "INSTR_ID", "REA_ID", "GROUP_NO", "INSTR_SN", "LOT_SUB_NO");
             iqc.TableName = "iqc";
             ds.Tables.Add(iqc);
             return ds;

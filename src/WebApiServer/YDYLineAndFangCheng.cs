@@ -17,7 +17,7 @@ namespace GalvoZa.WebApiServer
 
         /// <summary>
         /// 返回：Item1 连线图图片路径，Item2 各系统连线数据(JSON数组)，Item3 质控不合格的系统(JSON数组，全部合格为"[]")，
-        /// Item4 系统数，Item5 质控错误，Item6 连线错误
+        /// Item4 系统数，Item5 质控错误，Item6 连线错误；当天没有检测系统有质控数据时没有连线，参考实验室没有质控数据时各连线带此错误
         /// </summary>
         public async Task<Tuple<string, string, string, string, List<string>, List<string>>> YDYLine(JObject obj)
         {
@@ -26,14 +26,14 @@ namespace GalvoZa.WebApiServer
             if (reference == null) throw new Exception("计划不存在！");
             DataTable systems = TB_YDYCompare.GetLabSystemByITEM_IDNew(item, qcDate, reference, plan).Item1;
             DataRow[] rows = systems.Select(group == "" ? "" : "GROUP_NO='" + group.Replace("'", "''") + "'");
-            if (rows.Length == 0) throw new Exception(qcDate + "当天没有符合条件的连线！");
+            string path = "Data/Report/" + reference + "/" + reference + "_" + plan + "_" + item + "_" + qcDate + ".png";
+            if (rows.Length == 0) return Tuple.Create(path, "[]", "[]", "0", new List<string>(), new List<string> { qcDate + "当天没有符合条件的连线！" });
             DataRow refRow = rows.FirstOrDefault(r => r["LAB_NO"].ToString() == reference);
-            if (refRow == null) throw new Exception(qcDate + "参考实验室没有质控数据！");
 
             DataTable set = TB_HRSET.GetValue("IQC", reference);
             Func<string, double, double> setting = (type, def) => set.Select("hr_type='" + type + "'").Select(r => double.Parse(r["HR_VALUE"].ToString())).DefaultIfEmpty(def).First();
             double minTimes = setting("IQC_QCTIMES_DAY", 1), maxCv = setting("IQC_JMDPG_CV", 100);
-            Dictionary<string, DataRow> refMeans = DayStats(refRow, qcDate);
+            Dictionary<string, DataRow> refMeans = refRow == null ? new Dictionary<string, DataRow>() : DayStats(refRow, qcDate);
             string[] lots = string.IsNullOrEmpty((string)obj["LOT_SUB_NO"]) ? refMeans.Keys.ToArray() : ((string)obj["LOT_SUB_NO"]).Split('|');
 
             var lines = new JArray();
@@ -55,7 +55,8 @@ namespace GalvoZa.WebApiServer
                 double[] x = used.Select(l => (double)means[l]["MEAN"]).ToArray(), y = used.Select(l => (double)refMeans[l]["MEAN"]).ToArray();
                 var errline = new JArray();
                 string fangcheng = "";
-                if (used.Length < 2) errline.Add(new JObject { ["errline"] = "有效质控水平不足2个，无法计算方程" });
+                if (refRow == null) errline.Add(new JObject { ["errline"] = qcDate + "参考实验室没有质控数据" });
+                else if (used.Length < 2) errline.Add(new JObject { ["errline"] = "有效质控水平不足2个，无法计算方程" });
                 else
                 {
                     double[] fit = Linear.LeastSquares(x, y);
@@ -81,7 +82,6 @@ namespace GalvoZa.WebApiServer
                 allIqcOk &= erriqc.Count == 0;
                 iqcErrors.AddRange(erriqc.Select(e => sys["LAB_NO"] + ":" + e["erriqc"]));
             }
-            string path = "Data/Report/" + reference + "/" + reference + "_" + plan + "_" + item + "_" + qcDate + ".png";
             return Tuple.Create(path, lines.ToString(Formatting.None), allIqcOk ? "[]" : iqcs.ToString(Formatting.None), rows.Length.ToString(), iqcErrors, lineErrors);
         }
 

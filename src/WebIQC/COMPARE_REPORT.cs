@@ -39,16 +39,9 @@ namespace GalvoZa.WebIQC
             foreach (string c in new[] { "ITEM_ID", "QC_DATE", "Slope", "Intercept" }) eqs.Columns.Add(c);
             foreach (DataRow item in TB_YDYCompare.LoadItemByPlan(plan).Rows)
             {
-                try
-                {
-                    var q = new JObject { ["PLAN_NO"] = plan, ["ITEM_ID"] = item["ITEM_ID"].ToString(), ["QC_DATE"] = (string)obj["QC_DATE"], ["LOT_SUB_NO"] = (string)obj["LOT_SUB_NO"] };
-                    JToken line = JArray.Parse(new YDYLineAndFangCheng().YDYLine(q).Result.Item2).FirstOrDefault(l => (string)l["LAB_NO"] == lab && (string)l["ISLINE_DATE_OK"] == "Y");
-                    if (line != null) eqs.Rows.Add(item["ITEM_ID"], (string)obj["QC_DATE"], ((string)line["fangcheng"]).Split('X')[0], ((string)line["fangcheng"]).Split('X')[1].Replace("+", ""));
-                }
-                catch (AggregateException)
-                {
-                    // 当天没有连线：该项目无方程
-                }
+                var q = new JObject { ["PLAN_NO"] = plan, ["ITEM_ID"] = item["ITEM_ID"].ToString(), ["QC_DATE"] = (string)obj["QC_DATE"], ["LOT_SUB_NO"] = (string)obj["LOT_SUB_NO"] };
+                JToken line = JArray.Parse(new YDYLineAndFangCheng().YDYLine(q).Result.Item2).FirstOrDefault(l => (string)l["LAB_NO"] == lab && (string)l["ISLINE_DATE_OK"] == "Y");
+                if (line != null) eqs.Rows.Add(item["ITEM_ID"], (string)obj["QC_DATE"], ((string)line["fangcheng"]).Split('X')[0], ((string)line["fangcheng"]).Split('X')[1].Replace("+", ""));
             }
             return eqs;
         }
