@@ -61,8 +61,9 @@ namespace GalvoZa.Tests
             CompareTests.SampleResults();
             Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
             Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\"}", PLAN_PROVIDER = "" });
-            Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\",\"MATRIX_ID\":\"M02\"}", PLAN_PROVIDER = "" });
+            var m02 = Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\",\"MATRIX_ID\":\"M02\"}", PLAN_PROVIDER = "" })["data"][0]["TEA_ID"];
             var raw = Api.Post("/api/YDYCompare/getLabPlanReportData", new { PLAN_NO = "P2024001" }, Api.Uno478, "102478")["data"];
+            Api.Post("/api/QcSet/RemoveTea", new { TEA_ID = m02, ITEM_ID = "1001", RowIndex = "0" });
             Assert.Equal(60.0, (double)raw["result"][0]["BIAS"], 2); // 6.4 对 4
             Assert.Equal("不通过", (string)raw["summary"][0]["VERDICT"]);
             Assert.Equal(4, (int)raw["summary"][0]["N"]); // 两个TEa只用一个，每个结果一行
