@@ -21,7 +21,8 @@ namespace GalvoZa.Tests
 
         public static JObject GetJson(string path) => JObject.Parse(Get(path));
 
-        public static string Token(string lab = "102477") => (string)GetJson("/api/Service/GetToken?staffId=" + lab)["data"]["SignToken"];
+        // 示例实验室的密码为 pwd + 编号后三位
+        public static string Token(string lab = "102477") => (string)GetJson("/api/Service/GetToken?staffId=" + lab + "&password=pwd" + lab.Substring(3))["data"]["SignToken"];
 
         /// <summary>
         /// 带登录信息的POST

@@ -6,15 +6,17 @@ namespace GalvoZa.Tests
     public class BaseTests
     {
         [Fact]
-        public void GetToken_IsCachedPerStaff_AndRejectsBadId()
+        public void GetToken_IsCachedPerStaff_AndRejectsBadIdOrPassword()
         {
-            var first = Api.GetJson("/api/Service/GetToken?staffId=102478");
+            var first = Api.GetJson("/api/Service/GetToken?staffId=102478&password=pwd478");
             Assert.Equal(200, (int)first["status"]);
             Assert.Equal(102478, (int)first["data"]["StaffId"]);
             Assert.Equal((string)first["data"]["SignToken"], Api.Token("102478"));
             var bad = Api.GetJson("/api/Service/GetToken?staffId=abc");
             Assert.Equal(400, (int)bad["status"]);
             Assert.Equal("请求参数不完整或不正确", (string)bad["msg"]);
+            Assert.Equal(400, (int)Api.GetJson("/api/Service/GetToken?staffId=102478")["status"]);
+            Assert.Equal(400, (int)Api.GetJson("/api/Service/GetToken?staffId=102478&password=pwd477")["status"]);
         }
 
         [Fact]
@@ -27,11 +29,12 @@ namespace GalvoZa.Tests
         }
 
         [Fact]
-        public void YDYLabPwd_AnswersMd5OfDecryptedPassword()
+        public void YDYLabPwd_AnswersMd5OfDecryptedPassword_ToTheLabOnly()
         {
-            var res = Api.GetJson("/api/YDYCompare/YDYLabPwd?LAB_NO=102478");
+            var res = Api.GetJson("/api/YDYCompare/YDYLabPwd?LAB_NO=102478&User_Token=" + Api.Token("102478"));
             Assert.Equal("1", (string)res["status"]);
             Assert.Equal("53859da9a24885615ae7837893ceebe7", (string)res["data"]); // md5("pwd478")
+            Assert.Equal("验证失败", (string)Api.GetJson("/api/YDYCompare/YDYLabPwd?LAB_NO=102478&User_Token=" + Api.Token())["msg"]);
         }
 
         [Fact]

@@ -50,9 +50,11 @@ namespace GalvoZa.Tests
         }
 
         [Fact]
-        public void IqcValues_InDateRange()
+        public void IqcValues_InDateRange_ForTheLabOnly()
         {
-            var res = Api.GetJson("/api/YDYCompare/Get_YDY_LoadQcDateRangeData?labNo=102478&startDate=2024-04-06&endDate=2024-04-07&itemId=1001&instrId=I0078&reaId=R002&lotSubNo=45802&group_no=&instr_sn=");
+            const string query = "/api/YDYCompare/Get_YDY_LoadQcDateRangeData?labNo=102478&startDate=2024-04-06&endDate=2024-04-07&itemId=1001&instrId=I0078&reaId=R002&lotSubNo=45802&group_no=&instr_sn=&User_Token=";
+            Assert.Equal("验证失败", (string)Api.GetJson(query + Api.Token())["msg"]);
+            var res = Api.GetJson(query + Api.Token("102478"));
             var rows = JArray.Parse((string)res["data"]);
             Assert.Equal(4, rows.Count);
             Assert.Equal(4.9 * 1.1 + 2, (double)rows[0]["QC_VALUE"], 3);

@@ -1,4 +1,5 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GalvoZa.Tests
@@ -32,6 +33,11 @@ namespace GalvoZa.Tests
                 var verdict = report["fangchengmsg"][0][0];
                 Assert.Equal("N", (string)verdict["isok"]);
                 Assert.Equal("批号45802当天质控次数不足3次", (string)verdict["LINE_DATE_MSG"][0]["erriqc"]);
+                // 设置值不是数字时连线出错：应答仍是JSON，带出错信息
+                Api.Post("/api/QcSet/SaveSet", new { ParentType = "IQC", ItemInfo = "[{\"HR_TYPE\":\"IQC_QCTIMES_DAY\",\"HR_VALUE\":\"x\"}]", ItemInfoFxp = "[]" });
+                report = Api.Post("/api/YDYCompare/GetChartPointLabNewReport", Chart("2024-04-06"));
+                Assert.Empty(Assert.IsType<JArray>(report["data"]));
+                Assert.NotEmpty((string)report["msg"]);
             }
             finally
             {
@@ -42,6 +48,8 @@ namespace GalvoZa.Tests
         [Fact]
         public void AllItemEquations_SavedAndShown()
         {
+            // 其他提供者（102478）同一天的方程不受影响
+            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102478", QCDATE = "2024-04-06" }, Api.Uno478, "102478");
             // 04-04没有质控，04-05只有102479有质控（参考实验室没有）
             Assert.Equal("1", (string)Api.Post("/api/YDYCompare/GetAllLabSystemFangChengAllItem", new { PROVIDER = "102477", startdate = "2024-04-04", enddate = "2024-04-07" })["status"]);
             var shown = Api.Post("/api/YDYCompare/showAllLabSystemFangCheng", new { PROVIDER = "102477", startdate = "2024-04-04", enddate = "2024-04-07" })["data"];
@@ -51,24 +59,26 @@ namespace GalvoZa.Tests
             var row = rows[0];
             Assert.Equal("1.0526", (string)row["Slope"]);
             Assert.Equal("西门子Atellica", (string)row["INSTR_CNAME"]);
+            Assert.NotEmpty(Api.Post("/api/YDYCompare/GetAllLabSystemFangCheng", new { PROVIDER = "102478", startdate = "2024-04-06", enddate = "2024-04-06" }, Api.Uno478, "102478")["data"]);
         }
 
         [Fact]
         public void CalcAndCheck_StoredByDate()
         {
-            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
+            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477", QCDATE = "2025-06-16" });
             Api.Post("/api/YDYCompare/CheckQCData", new { PROVIDER = "102477", QCDATE = "2025-06-18" });
             var rows = Api.Post("/api/YDYCompare/GetAllLabSystemFangCheng", new { PROVIDER = "102477", startdate = "2025-06-16", enddate = "2025-06-18", itemid = "1001", instrid = "I0078", groupno = "", reaid = "", instrsn = "" })["data"];
-            Assert.Equal(new[] { "0.9091", "0.9091", "" }, rows.Select(r => (string)r["Slope"]));
-            Assert.Equal("2025-06-18没有做质控", (string)rows[2]["ErrMsg"]);
+            Assert.Equal(new[] { "0.9091", "" }, rows.Select(r => (string)r["Slope"])); // 只算所给的日期
+            Assert.Equal("2025-06-18没有做质控", (string)rows[1]["ErrMsg"]);
+            Assert.Equal(rows.ToString(), Api.Post("/api/YDYCompare/getallfangcheng", new { PROVIDER = "102477", startdate = "2025-06-16", enddate = "2025-06-18", itemid = "1001", instrid = "I0078" })["data"].ToString());
             Assert.Equal("验证失败", (string)Api.Post("/api/YDYCompare/calcFangCheng", new { User_Token = "x" })["msg"]);
         }
 
         [Fact]
         public void SystemEquation_StoredAndLive()
         {
-            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
-            var sys = new { ITEM_ID = "1001", INSTR_ID = "I0078", REA_ID = "R002", QC_DATE = "2025-06-17", PLAN_NO = "P2024001", LOT_SUB_NO = "45802|45803" };
+            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477", QCDATE = "2025-06-16" });
+            var sys = new { ITEM_ID = "1001", INSTR_ID = "I0078", REA_ID = "R002", QC_DATE = "2025-06-16", PLAN_NO = "P2024001", LOT_SUB_NO = "45802|45803" };
             Assert.Equal("-1.8182", (string)Api.Post("/api/YDYCompare/GetFangCheng", sys, Api.Uno478, "102478")["data"][0]["Intercept"]);
             Assert.Equal("0.9091X-1.8182", (string)Api.Post("/api/YDYCompare/GetFangCheng202506", sys, Api.Uno478, "102478")["data"][0]["fangcheng"]);
             var noIqc = new { ITEM_ID = "1001", INSTR_ID = "I0078", REA_ID = "R002", QC_DATE = "2025-06-19", PLAN_NO = "P2024001", LOT_SUB_NO = "45802|45803" };

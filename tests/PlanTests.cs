@@ -101,6 +101,9 @@ namespace GalvoZa.Tests
             Assert.Equal("结果已审批，不能修改！", (string)locked["msg"]);
             var unknown = Api.Post("/api/PlanManage/SaveLabResult", new { PLAN_NO = plan, ItemInfo = "1002", ybdata = "[{\"YBNO\":\"X9\",\"RESULT\":1}]" });
             Assert.Equal("计划中没有样本号X9！", (string)unknown["msg"]);
+            var blank = Api.Post("/api/PlanManage/SaveLabResult", new { PLAN_NO = plan, ItemInfo = "1001", ybdata = "[{\"YBNO\":\"YB01\",\"RESULT\":6},{\"YBNO\":\"YB02\",\"RESULT\":\"\"}]" });
+            Assert.Equal("样本号YB02的结果不正确！", (string)blank["msg"]);
+            Assert.Equal(3, Api.Post("/api/PlanManage/LoadLabResult", new { PLAN_NO = plan, PROVIDER = "102477" })["data"].Count()); // 原结果仍在
             var sys = Api.Post("/api/PlanManage/LoadLabItemQcSystem", new { PLAN_NO = "P2024001", ITEM_ID = "1001" }, Api.Uno478, "102478")["data"];
             Assert.Equal("I0078", (string)Assert.Single(sys)["INSTR_ID"]);
         }

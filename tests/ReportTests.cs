@@ -20,7 +20,7 @@ namespace GalvoZa.Tests
         public void PdfReports_WrittenAndDownloaded()
         {
             CompareTests.SampleResults();
-            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
+            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477", QCDATE = "2025-06-16" });
             Assert.Equal("102477_P2024001.png", (string)Api.Post("/api/PlanManage/SavePic", new { PLAN_NO = "P2024001", PIC = "data:image/png;base64," + Png })["msg"]);
             var forms = new[] { ("CreatePdf", ""), ("CreatePdfHZ", "_HZ"), ("CreatePdfHZNew", "_HZNew"), ("CreatePdfHZThree", "_HZThree") };
             foreach (var (action, suffix) in forms)
@@ -33,6 +33,12 @@ namespace GalvoZa.Tests
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf.Content.ReadAsByteArrayAsync().Result, 0, 4));
             Assert.Equal(HttpStatusCode.OK, Download("/api/YDYCompare/DownLoadPdf_Simple?filename=102478/102478_P2024001.pdf&LAB_NO=").StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, Download("/api/PlanManage/DownLoadPdf?PLAN_NO=P9&filename=&LAB_NO=&filetype=pdf").StatusCode);
+            // 只能下载本实验室（计划提供者可下载参加实验室）报告目录中的文件
+            Assert.Equal(HttpStatusCode.NoContent, Download("/api/PlanManage/DownLoadPdf?PLAN_NO=P2024001&filename=&LAB_NO=102477&filetype=png").StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Download("/api/PlanManage/DownLoadPdf?PLAN_NO=x&filename=&LAB_NO=102478&filetype=pdf%2F..%2F..%2F..%2F..%2FWeb.config").StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Download("/api/YDYCompare/DownLoadPdf_Simple?filename=102477%2F102477_P2024001.png&LAB_NO=").StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Download("/api/YDYCompare/DownLoadPdf_Simple?filename=..%2F..%2FWeb.config&LAB_NO=").StatusCode);
+            Assert.Equal("验证失败", (string)Api.Post("/api/PlanManage/CreatePdf", new { PLAN_NO = "P2024001", LAB_NO = "102477" }, Api.Uno478, "102478")["msg"]);
             Assert.Equal("计划不存在！", (string)Api.Post("/api/PlanManage/CreatePdf", new { PLAN_NO = "P9" })["msg"]);
         }
 
@@ -51,7 +57,8 @@ namespace GalvoZa.Tests
         [Fact]
         public void Pictures_SavedOrRejected()
         {
-            Assert.Equal("102477_P2024001_1001_2024-04-06.png", (string)Api.Post("/api/YDYCompare/getallfangcheng", new { PLAN_NO = "P2024001", PIC = Png, filename = "1001_2024-04-06" })["msg"]);
+            Assert.Equal("102477_P2024001_1001_2024-04-06.png", (string)Api.Post("/api/YDYCompare/SavePic", new { PLAN_NO = "P2024001", PIC = Png, filename = "1001_2024-04-06" })["msg"]);
+            Assert.Equal("文件名不正确！", (string)Api.Post("/api/PlanManage/SavePic", new { PLAN_NO = "P2024001", PIC = Png, filename = "../../../x" })["msg"]);
             Assert.Equal("图片格式不正确！", (string)Api.Post("/api/YDYCompare/SavePic", new { PLAN_NO = "P2024001", PIC = "bad!" })["msg"]);
         }
 
@@ -59,7 +66,7 @@ namespace GalvoZa.Tests
         public void PlanReportData_WithVerdicts()
         {
             CompareTests.SampleResults();
-            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477" });
+            Api.Post("/api/YDYCompare/calcFangCheng", new { PROVIDER = "102477", QCDATE = "2025-06-16" });
             Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\"}", PLAN_PROVIDER = "" });
             var m02 = Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"1001\",\"TEA_VALUE\":\"10\",\"TEA_UNIT\":\"%\",\"MATRIX_ID\":\"M02\"}", PLAN_PROVIDER = "" })["data"][0]["TEA_ID"];
             var raw = Api.Post("/api/YDYCompare/getLabPlanReportData", new { PLAN_NO = "P2024001" }, Api.Uno478, "102478")["data"];
@@ -71,6 +78,7 @@ namespace GalvoZa.Tests
             Assert.Equal(4.0, (double)converted["result"][0]["CONVERTED"], 3); // 0.9091×6.4-1.8182
             Assert.Equal("通过", (string)converted["summary"][0]["VERDICT"]);
             Assert.Equal("计划不存在！", (string)Api.Post("/api/YDYCompare/getLabPlanReportData", new { PLAN_NO = "P9" })["msg"]);
+            Assert.Equal("验证失败", (string)Api.Post("/api/YDYCompare/getLabPlanReportData", new { PLAN_NO = "P2024001", LAB_NO = "102477" }, Api.Uno478, "102478")["msg"]);
             var models = raw["result"].ToString();
             var posted = Api.Http.PostAsync(Api.Base + "/api/YDYCompare/CreatePlanReportData", new StringContent(new JObject { ["data"] = models }.ToString(), Encoding.UTF8, "application/json")).Result;
             Assert.Equal("application/pdf", posted.Content.Headers.ContentType.MediaType);

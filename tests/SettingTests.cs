@@ -23,6 +23,7 @@ namespace GalvoZa.Tests
         {
             var saved = Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"ITEM_ID\":\"2001\",\"TEA_VALUE\":\"12\",\"TEA_UNIT\":\"%\",\"MATRIX_ID\":\"M01\"}", PLAN_PROVIDER = "" }, Api.Uno478, "102478");
             string id = (string)saved["data"][0]["TEA_ID"];
+            Assert.Equal("TEa不存在！", (string)Api.Post("/api/QcSet/SaveTea", new { ItemInfo = "{\"TEA_ID\":\"" + id + "\",\"ITEM_ID\":\"2001\",\"TEA_VALUE\":\"50\"}", PLAN_PROVIDER = "" }, Api.Uno479, "102479")["msg"]);
             Assert.Contains(Api.Post("/api/QcSet/LoadUserTea", new { }, Api.Uno478, "102478")["data"], t => (string)t["TEA_ID"] == id && (string)t["MATRIX_NAME"] == "血清");
             Assert.Equal("12", (string)Assert.Single(Api.Post("/api/YDYCompare/LoadTEAByItem", new { ITEM_ID = "2001", PROVIDER = "102478" }, Api.Uno478, "102478")["data"])["TEA_VALUE"]);
             var removed = Api.Post("/api/QcSet/RemoveTea", new { TEA_ID = id, ITEM_ID = "2001", RowIndex = "3" }, Api.Uno478, "102478");

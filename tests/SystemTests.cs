@@ -49,6 +49,7 @@ namespace GalvoZa.Tests
             Assert.Contains(Api.Post("/api/YDYCompare/LoadBanner", new { PROVIDER = "102477" })["data"], p => (string)p["PLAN_NO"] == "P2024001" && (int)p["LAB_NUM"] == 3);
             var info = Api.Post("/api/YDYCompare/getLAbCompareInfo", new { PLAN_NO = "P2024001", LAB_NO = "102479" })["data"];
             Assert.Equal("I0085", (string)Assert.Single(info["system"])["INSTR_ID"]);
+            Assert.Equal("验证失败", (string)Post478("/api/YDYCompare/getLAbCompareInfo", new { PLAN_NO = "P2024001", LAB_NO = "102479" })["msg"]); // 只有计划提供者可以看其他实验室
         }
 
         [Fact]

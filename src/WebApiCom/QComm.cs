@@ -52,6 +52,15 @@ namespace GalvoZa.WebApiCom
             var t = string.IsNullOrEmpty(userId) ? null : HttpRuntime.Cache.Get(userId) as Token;
             return t != null && t.SignToken.ToString() == token && t.ExpireTime > DateTime.Now;
         }
+
+        /// <summary>
+        /// 实验室本身，或其参加的计划（给出planNo时为该计划）的提供者，可以查看该实验室的数据与报告
+        /// </summary>
+        public static bool CanSeeLab(string uno, string labNo, string planNo)
+        {
+            return uno == labNo || new GalvoZa.DBUtility.SQLDatabase().Query(@"select t1.PLAN_NO from TB_COMPARE_PLAN_INFO t1,TB_COMPARE_PLAN_VS_LAB t2
+where t1.PLAN_NO=t2.PLAN_NO and t1.PLAN_PROVIDE=@p0 and t2.LAB_NO=@p1 and (@p2='' or t1.PLAN_NO=@p2)", uno ?? "", labNo ?? "", planNo ?? "").Rows.Count > 0;
+        }
     }
 
     public class Token

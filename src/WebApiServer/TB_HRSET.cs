@@ -11,11 +11,11 @@ namespace GalvoZa.WebApiServer
     public static class TB_HRSET
     {
         /// <summary>
-        /// 某类型的设置值（hr_type, HR_VALUE）
+        /// 某类型的设置值（hr_type, HR_VALUE），不含分析批(FXP)设置
         /// </summary>
         public static DataTable GetValue(string parentType, string provider)
         {
-            return Query("select HR_TYPE as hr_type,HR_VALUE from TB_HRSET where PARENT_TYPE=@p0 and PLAN_PROVIDER=@p1", parentType ?? "", provider ?? "");
+            return Query("select HR_TYPE as hr_type,HR_VALUE from TB_HRSET where PARENT_TYPE=@p0 and PLAN_PROVIDER=@p1 and IS_FXP='N'", parentType ?? "", provider ?? "");
         }
 
         public static string LoadTEAByItem(string item, string provider)
@@ -55,6 +55,7 @@ namespace GalvoZa.WebApiServer
             JObject m = JObject.Parse(model);
             if (string.IsNullOrEmpty((string)m["ITEM_ID"])) return Fail("未指定项目！");
             string id = string.IsNullOrEmpty((string)m["TEA_ID"]) ? Guid.NewGuid().ToString("N") : (string)m["TEA_ID"];
+            if (Query("select TEA_ID from TB_TEA where TEA_ID=@p0 and PLAN_PROVIDER<>@p1", id, planProvider).Rows.Count > 0) return Fail("TEa不存在！");
             Exec("delete from TB_TEA where TEA_ID=@p0; insert into TB_TEA(TEA_ID,ITEM_ID,TEA_VALUE,TEA_UNIT,MATRIX_ID,PLAN_PROVIDER) values(@p0,@p1,@p2,@p3,@p4,@p5)",
                 id, (string)m["ITEM_ID"], (string)m["TEA_VALUE"], (string)m["TEA_UNIT"], (string)m["MATRIX_ID"], planProvider);
             return Ok(Query("select * from TB_TEA where TEA_ID=@p0", id), "保存成功！");

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using static GalvoZa.WebApiServer.ServerComm;
@@ -163,6 +164,8 @@ where t1.ITEM_ID=t2.ITEM_ID and t1.PLAN_NO=@p0 order by t1.ITEM_ID", plan));
             foreach (JToken r in rows)
                 if (!HasYangBenHao(plan, (string)r["YBNO"]))
                     return Fail("计划中没有样本号" + r["YBNO"] + "！");
+                else if (!double.TryParse((string)r["RESULT"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _))
+                    return Fail("样本号" + r["YBNO"] + "的结果不正确！");
             Exec("delete from TB_COMPARE_LAB_RESULT where PLAN_NO=@p0 and LAB_NO=@p1 and ITEM_ID=@p2", plan, uno, itemInfo ?? "");
             foreach (JToken r in rows)
                 Exec("insert into TB_COMPARE_LAB_RESULT(PLAN_NO,LAB_NO,ITEM_ID,lot_no,qcresult,STATUS,CREATE_DATE) values(@p0,@p1,@p2,@p3,@p4,'0',getdate())",

@@ -71,7 +71,7 @@ from TB_COMPARE_PLAN_INFO t1 where t1.DEL_SIGN='N' and t1.SUPPER_PROVIDER=@p0 or
         }
 
         /// <summary>
-        /// 实验室（LAB_NO，缺省为本实验室）在计划中的检测系统与样本结果
+        /// 实验室（LAB_NO，缺省为本实验室；其他实验室只有计划提供者可以查看）在计划中的检测系统与样本结果
         /// </summary>
         public static string getLAbCompareInfo(JObject obj)
         {
@@ -79,6 +79,7 @@ from TB_COMPARE_PLAN_INFO t1 where t1.DEL_SIGN='N' and t1.SUPPER_PROVIDER=@p0 or
             if (lab == null) return Fail("验证失败");
             if (!string.IsNullOrEmpty((string)obj["LAB_NO"])) lab = (string)obj["LAB_NO"];
             string plan = (string)obj["PLAN_NO"] ?? "";
+            if (!GalvoZa.WebApiCom.UserSession.CanSeeLab(Login(obj), lab, plan)) return Fail("验证失败");
             return OkTables("system", Query(SystemSql + "and t1.PLAN_NO=@p0 and t1.LAB_NO=@p1", plan, lab),
                 "result", Query("select ITEM_ID,lot_no,qcresult,STATUS from TB_COMPARE_LAB_RESULT where PLAN_NO=@p0 and LAB_NO=@p1 order by ITEM_ID,lot_no", plan, lab));
         }

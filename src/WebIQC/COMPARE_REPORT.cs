@@ -59,6 +59,7 @@ namespace GalvoZa.WebIQC
             DataRow p = info.Rows[0];
             if (allLabs && caller != p["PLAN_PROVIDE"].ToString()) return Fail("只有计划提供者可以生成各实验室的报告！");
             string[] labs = allLabs ? Query("select LAB_NO from TB_COMPARE_PLAN_VS_LAB where PLAN_NO=@p0 order by LAB_NO", plan).AsEnumerable().Select(r => r[0].ToString()).ToArray() : new[] { (string)obj["LAB_NO"] ?? caller };
+            if (!allLabs && !GalvoZa.WebApiCom.UserSession.CanSeeLab(caller, labs[0], plan)) return Fail("验证失败");
             var files = new DataTable();
             files.Columns.Add("LAB_NO");
             files.Columns.Add("FILE");
@@ -133,6 +134,7 @@ namespace GalvoZa.WebIQC
                 return Fail("图片格式不正确！");
             }
             if (bytes.Length == 0) return Fail("图片格式不正确！");
+            if (((string)obj["PLAN_NO"] + (string)obj["filename"]).IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return Fail("文件名不正确！");
             string file = ReportFile(lab, (string)obj["PLAN_NO"] ?? "", (string)obj["filename"], "png");
             File.WriteAllBytes(file, bytes);
             return Ok(null, Path.GetFileName(file));

@@ -533,8 +533,11 @@ namespace GalvoZa.Controllers
                 {
                     if (LAB_NO == null || LAB_NO == "null" || LAB_NO == "")
                         LAB_NO = _UNO;
+                    //文件只在该实验室的报告目录中，且只有实验室本身或计划提供者可以下载
+                    if ((LAB_NO + PLAN_NO + filename + filetype).IndexOfAny(new[] { '/', '\\' }) >= 0 || !UserSession.CanSeeLab(_UNO, LAB_NO, PLAN_NO))
+                        return new HttpResponseMessage(HttpStatusCode.NoContent);
                     String path = HttpContext.Current.Server.MapPath("../../Data/Report/" + LAB_NO + "/" + LAB_NO + "_" + PLAN_NO + (string.IsNullOrEmpty(filename) ? "" : "_" + filename) + "." + filetype);
-                    System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open);
+                    System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                     HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK);
                     result.Content = new StreamContent(fs);
                     result.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");

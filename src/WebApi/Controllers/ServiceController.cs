@@ -16,12 +16,14 @@ namespace GalvoZa.Controllers
         /// 获取jwt的token
         /// </summary>
         /// <param name="staffId">员工编号</param>
+        /// <param name="password">密码（与实验室密码相同时才发给token）</param>
         /// <returns></returns>
-        public HttpResponseMessage GetToken(string staffId)
+        public HttpResponseMessage GetToken(string staffId, string password = null)
         {
             ResultMsg result = null;
             int iStaffId = 0;
-            if(string.IsNullOrEmpty(staffId) || !int.TryParse(staffId, out iStaffId))
+            if(string.IsNullOrEmpty(staffId) || !int.TryParse(staffId, out iStaffId) || string.IsNullOrEmpty(password)
+                || CommFun.GetDecryptString(CommFun.QueryValue("select password from qccenter.dbo.tb_lab_info where lab_no='" + iStaffId + "'")) != password)
             {
                 result = new ResultMsg();
                 result.status = (int)StatusCodeEnum.UrlError;

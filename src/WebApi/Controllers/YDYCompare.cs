@@ -36,8 +36,8 @@ namespace GalvoZa.Controllers
                 SQLDatabase db =new SQLDatabase();
                 DataTable dt=db.QueryDataTable(sql);
 
-                DateTime startTime = Convert.ToDateTime("2025-06-16");
-                DateTime endTime = Convert.ToDateTime("2025-06-17");
+                DateTime startTime = Convert.ToDateTime(qc_date);
+                DateTime endTime = Convert.ToDateTime(qc_date);
                 
                 for (var day1 = startTime; day1 <= endTime; day1 = day1.AddDays(1))
                 {

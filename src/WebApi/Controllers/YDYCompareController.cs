@@ -13,8 +13,11 @@ namespace GalvoZa.Controllers
     public partial class YDYCompareController : ApiController
     {
         [HttpGet]
-        public HttpResponseMessage YDYLabPwd(string LAB_NO)
+        public HttpResponseMessage YDYLabPwd(string LAB_NO, string User_Token)
         {
+            //只有该实验室本身（持其token）可以取
+            if (!UserSession.ISLogin(User_Token, LAB_NO, "13", "0"))
+                return QComm.ToJsonDataErr(0, null, "验证失败");
             string oldpwd = "";
             oldpwd = CommFun.GetMd5(CommFun.GetDecryptString(CommFun.QueryValue(string.Format("select password from qccenter.dbo.tb_lab_info where lab_no='{0}'", (LAB_NO ?? "").Replace("'", "''")))));
             return QComm.ResponseJson(1, oldpwd, "验证成功");
@@ -80,8 +83,11 @@ namespace GalvoZa.Controllers
         }
 
         [HttpGet]
-        public HttpResponseMessage Get_YDY_LoadQcDateRangeData(string labNo, string startDate, string endDate, string itemId, string instrId, string reaId, string lotSubNo,string group_no,string instr_sn)
+        public HttpResponseMessage Get_YDY_LoadQcDateRangeData(string labNo, string startDate, string endDate, string itemId, string instrId, string reaId, string lotSubNo,string group_no,string instr_sn, string User_Token)
         {
+            //只有该实验室本身（持其token）可以取
+            if (!UserSession.ISLogin(User_Token, labNo, "13", "0"))
+                return QComm.ToJsonDataErr(0, null, "验证失败");
             return QComm.ResponseJson(1,
                  CommFun.DataTableToJson(
                      QcData.LoadQcValue(labNo, Convert.ToDateTime(startDate), Convert.ToDateTime(endDate), itemId,

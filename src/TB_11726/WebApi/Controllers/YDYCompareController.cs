@@ -57,7 +57,7 @@ namespace GalvoZa.Controllers
                         break;
                     }
                     string QC_DATE = time.ToString("yyyy-MM-dd");
-                    strsql.Append("delete from TB_LAB_QC_DATE_FANGCHENG where qc_date='" + QC_DATE + "' ");
+                    strsql.Append("delete from TB_LAB_QC_DATE_FANGCHENG where qc_date='" + QC_DATE + "' and SupperProvider='102477' ");
                     
                     foreach (DataRow item in dt.AsEnumerable())
                     {

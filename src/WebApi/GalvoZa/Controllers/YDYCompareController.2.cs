@@ -45,7 +45,7 @@ namespace GalvoZa.Controllers
                     SN1 = "";
                 try
                 {
-                    string FIRST_DATE_1 = "2020-08-19";
+                    string FIRST_DATE_1 = FIRST_DATE;
                     Tuple<double[], double[]> Item1QC = WebApiServer.DataSummary.GetQcData(ItemEn, FIRST_DATE_1, LOT, ITEM1, LABNO1, LABNO2, GROUP_NO, SN1, FACTORY_ID_X);
 
                     Tuple<List<double[]>, List<double[]>, string, List<string>> Item1Sample = WebApiServer.DataSummary.GetSampleData(ITEM2, ItemEn, FIRST_DATE_1, ITEM1, LABNO1, LABNO2, FACTORY_ID_X);

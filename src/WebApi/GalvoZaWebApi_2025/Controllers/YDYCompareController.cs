@@ -51,7 +51,7 @@ namespace GalvoZa.Controllers
                 dt_point.Columns.Add("ISPLAN_PROVIDER", typeof(string));
                 string msg = "";
                 string fangchengdata = "";
-                string linedata = "";
+                string linedata = "[]";
                 string fangchengmsg = "";
                 string sysnums = "";
                 //返回labsys
@@ -76,7 +76,7 @@ namespace GalvoZa.Controllers
                         msg = ee.Message.ToString();
                     }
                     DataTable dt_lab = TB_YDYCompare.Get_YDY_CompareLABInfoNew(LAB_NO, ITEM_ID, SUPPER_PROVIDER);
-                    return QComm.ToJsonData("{\"status\":\"1\",\"data\":" + linedata + ",\"submitlab\":" + CommFun.DataTableToJson(dt_lab) + ",\"msg\":\"" + msg + "\",\"fangchengmsg\":[" + fangchengmsg + "],\"sysnums\":\"" + sysnums + "\",\"path\":\"" + path + "\"}");
+                    return QComm.ToJsonData("{\"status\":\"1\",\"data\":" + linedata + ",\"submitlab\":" + CommFun.DataTableToJson(dt_lab) + ",\"msg\":" + JsonConvert.ToString(msg) + ",\"fangchengmsg\":[" + fangchengmsg + "],\"sysnums\":\"" + sysnums + "\",\"path\":\"" + path + "\"}");
                 }
                 return QComm.ToJsonData("{\"status\":\"0\",\"data\":" + CommFun.DataTableToJson(dt_point) + ",\"submitlab\":" + CommFun.DataTableToJson(new DataTable()) + ",\"msg\":\"" + QC_DATE + "当天没有符合条件的连线！\"}");
             }

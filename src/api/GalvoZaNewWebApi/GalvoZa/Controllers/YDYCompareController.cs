@@ -124,9 +124,9 @@ group by t3.LAB_NAME,t3.LAB_NO";
 
 
         [HttpPost]
-        public HttpResponseMessage getallfangcheng(JObject obj)
+        public async Task<HttpResponseMessage> getallfangcheng(JObject obj)
         {
-            return QComm.ToJsonData(PlanReport.SavePic(obj));
+            return await GetAllLabSystemFangCheng(obj);
         }
 
         [HttpPost]

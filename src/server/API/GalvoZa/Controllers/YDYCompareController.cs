@@ -56,9 +56,14 @@ namespace GalvoZa.Controllers
                 {
                     if (LAB_NO == null || LAB_NO == "null" || LAB_NO == "") LAB_NO = uno;
 
-                    string fn = System.IO.Path.Combine(HttpContext.Current.Server.MapPath("../../Data/Report/"), filename);
+                    //文件须为 Data/Report/<实验室>/ 下的文件，且只有实验室本身或计划提供者可以下载
+                    string root = Path.GetFullPath(HttpContext.Current.Server.MapPath("../../Data/Report/"));
+                    string fn = Path.GetFullPath(System.IO.Path.Combine(root, filename));
+                    string lab = Path.GetFileName(Path.GetDirectoryName(fn));
+                    if (fn != Path.Combine(root, lab, Path.GetFileName(fn)) || !UserSession.CanSeeLab(uno, lab, ""))
+                        return new HttpResponseMessage(HttpStatusCode.NoContent);
 
-                    FileStream fileStream = new FileStream(fn, FileMode.Open);
+                    FileStream fileStream = new FileStream(fn, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                     HttpResponseMessage resultMsg = new HttpResponseMessage(HttpStatusCode.OK);
                     resultMsg.Content = new StreamContent(fileStream);
