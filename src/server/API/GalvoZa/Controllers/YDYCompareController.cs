@@ -58,7 +58,7 @@ namespace GalvoZa.Controllers
 
                     //文件须为 Data/Report/<实验室>/ 下的文件，且只有实验室本身或计划提供者可以下载
                     string root = Path.GetFullPath(HttpContext.Current.Server.MapPath("../../Data/Report/"));
-                    string fn = Path.GetFullPath(System.IO.Path.Combine(root, filename));
+                    string fn = Path.GetFullPath(Path.Combine(root, filename));
                     string lab = Path.GetFileName(Path.GetDirectoryName(fn));
                     if (fn != Path.Combine(root, lab, Path.GetFileName(fn)) || !UserSession.CanSeeLab(uno, lab, ""))
                         return new HttpResponseMessage(HttpStatusCode.NoContent);
