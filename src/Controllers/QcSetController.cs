@@ -20,13 +20,13 @@ namespace GalvoZa.Controllers
             string USER = jobj.User_Token;
             string UNO= CommFun.GetDecryptString((string)jobj.UNO);
 
-            string FieldNo = jobj.ParentType;
-            string ID = jobj.ItemInfo;
-            string IDWAI= jobj.ItemInfoFxp;
+            string ParentType = jobj.ParentType;
+            string ItemInfo = jobj.ItemInfo;
+            string ItemInfoFxp= jobj.ItemInfoFxp;
             if (UserSession.ISLogin(USER, UNO, "13", "0"))
             {
                 
-                return QComm.ToJsonData(TB_HRSET.SaveSet(FieldNo, ID, IDWAI,UNO));
+                return QComm.ToJsonData(TB_HRSET.SaveSet(ParentType, ItemInfo, ItemInfoFxp,UNO));
             }
             else
             {
@@ -61,7 +61,7 @@ namespace GalvoZa.Controllers
             dynamic jobj = JsonConvert.DeserializeObject(strObj);
 
             string USER = jobj.User_Token;
-            string ParanetClass = jobj.ParentType.ToString();
+            string ParentType = jobj.ParentType.ToString();
             string UNO = CommFun.GetDecryptString((string)jobj.UNO);
             string PlanProvider= jobj.PLAN_PROVIDER.ToString();
 
@@ -69,7 +69,7 @@ namespace GalvoZa.Controllers
 
             if (UserSession.ISLogin(USER, UNO, "13", "0"))
             {                
-                return QComm.ToJsonData(TB_HRSET.LoadHRSetInfo(ParanetClass, PlanProvider));
+                return QComm.ToJsonData(TB_HRSET.LoadHRSetInfo(ParentType, PlanProvider));
             }
             else
             {
@@ -215,10 +215,9 @@ namespace GalvoZa.Controllers
             dynamic jobj = JsonConvert.DeserializeObject(strObj);
 
             string USER = jobj.User_Token;
-            string UNO = jobj.UNO;
-            string UNOW = CommFun.GetDecryptString(UNO.ToString().Trim());
+            string UNO = CommFun.GetDecryptString(((string)jobj.UNO).Trim());
 
-            if (UserSession.ISLogin(USER, UNOW, "13", "0"))
+            if (UserSession.ISLogin(USER, UNO, "13", "0"))
             {
                 return QComm.ToJsonData(TB_ITEM_CENTER.GetClassAndItemAndMatrix());
             }

@@ -100,20 +100,20 @@ namespace GalvoZa.Controllers
             }
 
             var lotSubNos = lotSubNoStr.Split(',');
-            var x = "";
+            var qcDate = "";
 
             //检测系统
             var sys1 = TB_YDYCompare.LoadSystem(planNo, fromLabNo,itemId);
             if (sys1 == null || sys1.Rows.Count == 0) return Json(new { ERROR_CODE = "0", err_msg = $"加载{fromLabNo}检测系统失败", result = "" });
-            x = DateTime.Parse(sys1.Rows[0]["LAST_MODIFY_DATE"].ToString()).ToString("yyyy-MM-dd");
+            qcDate = DateTime.Parse(sys1.Rows[0]["LAST_MODIFY_DATE"].ToString()).ToString("yyyy-MM-dd");
             //查询质控均值数据
-            var lab1QcMean = QcData.LoadQcDayMean(fromLabNo, x, lotSubNoStr, itemId, sys1.Rows[0]["instr_id"].ToString(), sys1.Rows[0]["rea_id"].ToString());
+            var lab1QcMean = QcData.LoadQcDayMean(fromLabNo, qcDate, lotSubNoStr, itemId, sys1.Rows[0]["instr_id"].ToString(), sys1.Rows[0]["rea_id"].ToString());
             if (lab1QcMean == null || lab1QcMean.Rows.Count == 0) return Json(new { ERROR_CODE = "0", err_msg = $"加载{fromLabNo}室内质控数据失败", result = "" });
             //检测系统
             var sys2 = TB_YDYCompare.LoadSystem(planNo, toLabNo, itemId);
             if (sys2 == null || sys2.Rows.Count == 0) return Json(new { ERROR_CODE = "0", err_msg = $"加载{toLabNo}检测系统失败", result = "" });
-            x = DateTime.Parse(sys2.Rows[0]["LAST_MODIFY_DATE"].ToString()).ToString("yyyy-MM-dd");
-            var lab2QcMean = QcData.LoadQcDayMean(toLabNo, x, lotSubNoStr, itemId, sys2.Rows[0]["instr_id"].ToString(), sys2.Rows[0]["rea_id"].ToString());
+            qcDate = DateTime.Parse(sys2.Rows[0]["LAST_MODIFY_DATE"].ToString()).ToString("yyyy-MM-dd");
+            var lab2QcMean = QcData.LoadQcDayMean(toLabNo, qcDate, lotSubNoStr, itemId, sys2.Rows[0]["instr_id"].ToString(), sys2.Rows[0]["rea_id"].ToString());
             if (lab2QcMean == null || lab2QcMean.Rows.Count == 0) return Json(new { ERROR_CODE = "0", err_msg = $"加载{toLabNo}室内质控数据失败", result = "" });
 
 

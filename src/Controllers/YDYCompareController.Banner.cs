@@ -13,19 +13,18 @@ namespace GalvoZa.Controllers
         [HttpPost]
         public HttpResponseMessage LoadBanner(JObject obj)
         {
-            string s1 = JsonConvert.SerializeObject(obj);
-            dynamic dj1 = JsonConvert.DeserializeObject(s1);
+            string jsonstr = JsonConvert.SerializeObject(obj);
+            dynamic json = JsonConvert.DeserializeObject(jsonstr);
 
-            string u = dj1.User_Token;
-            string uno = dj1.UNO;
-            string p = dj1.PROVIDER;
-            string id = CommFun.GetDecryptString(uno);
-            string palg = dj1.Flag;
+            string User_Token = json.User_Token;
+            string UNO = json.UNO;
+            string PROVIDER = json.PROVIDER;
+            string LAB_NO = CommFun.GetDecryptString(UNO);
 
-            if (UserSession.ISLogin(u, id, "13", "0"))
+            if (UserSession.ISLogin(User_Token, LAB_NO, "13", "0"))
             {
 
-                return QComm.ToJsonData(TB_YDYCompare.LoadBanner(p));
+                return QComm.ToJsonData(TB_YDYCompare.LoadBanner(PROVIDER));
             }
 
             return QComm.ToJsonDataErr(0, null, "验证失败");

@@ -74,14 +74,14 @@ namespace GalvoZa.Controllers
                 string fangchengmsg = "[]";
                 string sysnums = "";
                 YDYLineAndFangCheng lineandfangcheng = new YDYLineAndFangCheng();
-                string s = "";
+                string path = "";
                 List<string> listiqc = new List<string>();
                 List<string> listline = new List<string>();
                 try
                 {
                     Tuple<string, string, string, string, List<string>, List<string>> result = await lineandfangcheng.YDYLine(obj);
                     linedata = result.Item2;
-                    s = result.Item1;
+                    path = result.Item1;
                     fangchengmsg = result.Item3;
                     sysnums = result.Item4;
 
@@ -95,7 +95,7 @@ namespace GalvoZa.Controllers
                 DataTable dt_lab = TB_YDYCompare.Get_YDY_CompareLABInfoNew(LAB_NO, ITEM_ID, PROVIDER);
 
 
-                return QComm.ToJsonData("{\"status\":\"1\",\"data\":" + linedata + ",\"submitlab\":" + CommFun.DataTableToJson(dt_lab) + ",\"msg\":" + JsonConvert.ToString(msg) + ",\"fangchengmsg\":" + fangchengmsg + ",\"sysnums\":" + JsonConvert.ToString(sysnums) + ",\"path\":" + JsonConvert.ToString(s) + ",\"iqcerrmsg\":" + JsonConvert.ToString(string.Join("|", listiqc.ToArray())) + ",\"lineerrmsg\":" + JsonConvert.ToString(string.Join("|", listline.ToArray())) + "}");
+                return QComm.ToJsonData("{\"status\":\"1\",\"data\":" + linedata + ",\"submitlab\":" + CommFun.DataTableToJson(dt_lab) + ",\"msg\":" + JsonConvert.ToString(msg) + ",\"fangchengmsg\":" + fangchengmsg + ",\"sysnums\":" + JsonConvert.ToString(sysnums) + ",\"path\":" + JsonConvert.ToString(path) + ",\"iqcerrmsg\":" + JsonConvert.ToString(string.Join("|", listiqc.ToArray())) + ",\"lineerrmsg\":" + JsonConvert.ToString(string.Join("|", listline.ToArray())) + "}");
             }
             else
             {

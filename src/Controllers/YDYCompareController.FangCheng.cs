@@ -39,18 +39,18 @@ namespace GalvoZa.Controllers
                 DateTime startTime = Convert.ToDateTime(qc_date);
                 DateTime endTime = Convert.ToDateTime(qc_date);
                 
-                for (var day1 = startTime; day1 <= endTime; day1 = day1.AddDays(1))
+                for (var day = startTime; day <= endTime; day = day.AddDays(1))
                 {
-                    if (day1 > DateTime.Now)
+                    if (day > DateTime.Now)
                         break;
 
-                    qc_date = day1.ToString("yyyy-MM-dd");
+                    qc_date = day.ToString("yyyy-MM-dd");
  
                        
 
-                    foreach (DataRow er in dt.AsEnumerable())
+                    foreach (DataRow row in dt.AsEnumerable())
                     {
-                        await TB_YDYCompare.calcFangCheng(LAB_NO,PROVIDER, User_Token,  UNO, qc_date, er["ITEM_ID"].ToString());
+                        await TB_YDYCompare.calcFangCheng(LAB_NO,PROVIDER, User_Token,  UNO, qc_date, row["ITEM_ID"].ToString());
                     }
                 }
 

@@ -22,17 +22,17 @@ namespace GalvoZa.Controllers
             string jsonParam = JsonConvert.SerializeObject(obj);
             dynamic data = JsonConvert.DeserializeObject(jsonParam);
             string token = data.User_Token;
-            string up_type = data.UNO;
-            string up_group = data.GROUP_NO;
+            string UNO = data.UNO;
+            string group_no = data.GROUP_NO;
             string item_id = data.ITEM_ID;
             string instr_id = data.INSTR_ID;
             string rea_id = data.REA_ID;
             string iqc_type = data.IQC_TYPE;
 
-            string strUserInfo = CommFun.GetDecryptString(up_type);
-            if (UserSession.ISLogin(token, strUserInfo, "13", "0"))
-                return QComm.ToJsonData(TB_YDYCompare.GetLabBehaviorForDeskTop(strUserInfo, up_group, item_id, instr_id, rea_id, iqc_type));
-            return QComm.ToJsonDataErr(0, (DataTable)null, "验证失败");
+            string LAB_NO = CommFun.GetDecryptString(UNO);
+            if (UserSession.ISLogin(token, LAB_NO, "13", "0"))
+                return QComm.ToJsonData(TB_YDYCompare.GetLabBehaviorForDeskTop(LAB_NO, group_no, item_id, instr_id, rea_id, iqc_type));
+            return QComm.ToJsonDataErr(0, null, "验证失败");
         }
 
 
@@ -48,14 +48,14 @@ namespace GalvoZa.Controllers
             string jsonParam = JsonConvert.SerializeObject(obj);
             dynamic data = JsonConvert.DeserializeObject(jsonParam);
             string token = data.User_Token;
-            string up_type = data.UNO;
+            string UNO = data.UNO;
             string proCode = data.PROVIDER;
             string Item_Id = data.ITEM_ID;
-            string strUserInfo = CommFun.GetDecryptString(up_type);
-            if (UserSession.ISLogin(token, strUserInfo, "13", "0"))
+            string LAB_NO = CommFun.GetDecryptString(UNO);
+            if (UserSession.ISLogin(token, LAB_NO, "13", "0"))
                 return QComm.ToJsonData(TB_HRSET.LoadTEAByItem(Item_Id, proCode));
 
-            return QComm.ToJsonDataErr(0, (DataTable)null, "验证失败");
+            return QComm.ToJsonDataErr(0, null, "验证失败");
         }
     }
 }

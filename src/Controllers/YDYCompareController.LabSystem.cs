@@ -18,19 +18,18 @@ namespace GalvoZa.Controllers
             //只有该实验室本身（持其token）可以取
             if (!UserSession.ISLogin(User_Token, LAB_NO, "13", "0"))
                 return QComm.ToJsonDataErr(0, null, "验证失败");
-            string oldpwd = "";
-            oldpwd = CommFun.GetMd5(CommFun.GetDecryptString(CommFun.QueryValue(string.Format("select password from qccenter.dbo.tb_lab_info where lab_no='{0}'", (LAB_NO ?? "").Replace("'", "''")))));
+            string oldpwd = CommFun.GetMd5(CommFun.GetDecryptString(CommFun.QueryValue(string.Format("select password from qccenter.dbo.tb_lab_info where lab_no='{0}'", (LAB_NO ?? "").Replace("'", "''")))));
             return QComm.ResponseJson(1, oldpwd, "验证成功");
         }
 
         [HttpPost]
         public HttpResponseMessage GetLabSystem(JObject obj)
         {
-            string str = JsonConvert.SerializeObject(obj);
-            dynamic v = JsonConvert.DeserializeObject(str);
-            string User_Token = v.User_Token;
-            string UNO = v.UNO;
-            string PROVIDER = v.PROVIDER;
+            string jsonstr = JsonConvert.SerializeObject(obj);
+            dynamic json = JsonConvert.DeserializeObject(jsonstr);
+            string User_Token = json.User_Token;
+            string UNO = json.UNO;
+            string PROVIDER = json.PROVIDER;
 
             string uid = CommFun.GetDecryptString(UNO);
 
@@ -47,17 +46,17 @@ namespace GalvoZa.Controllers
         [HttpPost]
         public HttpResponseMessage GetIQCinfo(JObject obj)
         {
-            string str = JsonConvert.SerializeObject(obj);
-            dynamic v = JsonConvert.DeserializeObject(str);
-            string User_Token = v.User_Token;
-            string UNO = v.UNO;
-            string GROUP_NO = v.GROUP_NO;
-            string ITEM_ID = v.ITEM_ID;
-            string INSTR_ID = v.INSTR_ID;
-            string INSTR_SN = v.INSTR_SN;
-            string REA_ID = v.REA_ID;
-            string QC_DATE=v.QC_DATE;
-            string IQC_TYPE = v.IQC_TYPE;
+            string jsonstr = JsonConvert.SerializeObject(obj);
+            dynamic json = JsonConvert.DeserializeObject(jsonstr);
+            string User_Token = json.User_Token;
+            string UNO = json.UNO;
+            string GROUP_NO = json.GROUP_NO;
+            string ITEM_ID = json.ITEM_ID;
+            string INSTR_ID = json.INSTR_ID;
+            string INSTR_SN = json.INSTR_SN;
+            string REA_ID = json.REA_ID;
+            string QC_DATE=json.QC_DATE;
+            string IQC_TYPE = json.IQC_TYPE;
 
             string uid = CommFun.GetDecryptString(UNO);
 

@@ -18,59 +18,57 @@ namespace GalvoZa.Controllers
         {
             string json = JsonConvert.SerializeObject(obj);
             dynamic data = JsonConvert.DeserializeObject<dynamic>(json);
-            string Token = data.User_Token;
-            string FACTORY_ID = data.PROVIDER;
-            string ITEM1 = data.ITEM_ID;
-            string ITEM2 = data.PLAN_NO;
-            string LABNO1 = data.INSTR_ID;
-            string LABNO2 = data.REA_ID;
-            string FIRST_DATE = data.QC_DATE;
-            string LOT = data.LOT_SUB_NO;
+            string User_Token = data.User_Token;
+            string ITEM_ID = data.ITEM_ID;
+            string PLAN_NO = data.PLAN_NO;
+            string INSTR_ID = data.INSTR_ID;
+            string REA_ID = data.REA_ID;
+            string QC_DATE = data.QC_DATE;
+            string LOT_SUB_NO = data.LOT_SUB_NO;
             string GROUP_NO = data.GROUP_NO;
-            string SN1 = data.INSTR_SN;
-            string LABNO1_X = data.LAB_NO_X;
-            string ITEM1_X = data.INSTR_ID_X;
-            string LABNO2_X = data.REA_ID_X;
-            string ITEM2_X = data.GROUP_NO_X;
-            string SN1_X = data.INSTR_SN_X;
-            string FACTORY_ID_X = data.PROVIDER;
-            string LOT_X = data.UNO;
-            string ItemEn = GalvoZa.WebApiCom.CommFun.GetDecryptString(LOT_X);
-            if(   GalvoZa.WebApiCom.UserSession.ISLogin(Token, ItemEn, "13", "0"))
+            string INSTR_SN = data.INSTR_SN;
+            string LAB_NO_X = data.LAB_NO_X;
+            string INSTR_ID_X = data.INSTR_ID_X;
+            string REA_ID_X = data.REA_ID_X;
+            string GROUP_NO_X = data.GROUP_NO_X;
+            string INSTR_SN_X = data.INSTR_SN_X;
+            string PROVIDER = data.PROVIDER;
+            string UNO = data.UNO;
+            string LAB_NO = CommFun.GetDecryptString(UNO);
+            if(   UserSession.ISLogin(User_Token, LAB_NO, "13", "0"))
             {
-                if (SN1_X == "null" || SN1_X == null)
-                    SN1_X = "";
+                if (INSTR_SN_X == "null" || INSTR_SN_X == null)
+                    INSTR_SN_X = "";
 
-                if (SN1 == "null" || SN1 == null)
-                    SN1 = "";
+                if (INSTR_SN == "null" || INSTR_SN == null)
+                    INSTR_SN = "";
                 try
                 {
-                    string FIRST_DATE_1 = FIRST_DATE;
-                    Tuple<double[], double[]> Item1QC = WebApiServer.DataSummary.GetQcData(ItemEn, FIRST_DATE_1, LOT, ITEM1, LABNO1, LABNO2, GROUP_NO, SN1, FACTORY_ID_X);
+                    Tuple<double[], double[]> Lab1QC = DataSummary.GetQcData(LAB_NO, QC_DATE, LOT_SUB_NO, ITEM_ID, INSTR_ID, REA_ID, GROUP_NO, INSTR_SN, PROVIDER);
 
-                    Tuple<List<double[]>, List<double[]>, string, List<string>> Item1Sample = WebApiServer.DataSummary.GetSampleData(ITEM2, ItemEn, FIRST_DATE_1, ITEM1, LABNO1, LABNO2, FACTORY_ID_X);
-                    Tuple<double[], double[]> Item1Line = WebApiServer.DataSummary.GetLineData(ItemEn, FIRST_DATE_1, ITEM1, LABNO1, LABNO2, FACTORY_ID_X);
+                    Tuple<List<double[]>, List<double[]>, string, List<string>> Lab1Sample = DataSummary.GetSampleData(PLAN_NO, LAB_NO, QC_DATE, ITEM_ID, INSTR_ID, REA_ID, PROVIDER);
+                    Tuple<double[], double[]> Lab1Line = DataSummary.GetLineData(LAB_NO, QC_DATE, ITEM_ID, INSTR_ID, REA_ID, PROVIDER);
 
-                    Tuple<double[], double[]> Item2QC = WebApiServer.DataSummary.GetQcData(LABNO1_X, FIRST_DATE, LOT, ITEM1, ITEM1_X, LABNO2_X, ITEM2_X, SN1_X, FACTORY_ID_X);
+                    Tuple<double[], double[]> Lab2QC = DataSummary.GetQcData(LAB_NO_X, QC_DATE, LOT_SUB_NO, ITEM_ID, INSTR_ID_X, REA_ID_X, GROUP_NO_X, INSTR_SN_X, PROVIDER);
 
-                    Tuple<List<double[]>, List<double[]>, string, List<string>> Item2Sample = WebApiServer.DataSummary.GetSampleData(ITEM2, LABNO1_X, FIRST_DATE, ITEM1, ITEM1_X, LABNO2_X, FACTORY_ID_X);
-                    Tuple<double[], double[]> Item2Line = WebApiServer.DataSummary.GetLineData(LABNO1_X, FIRST_DATE, ITEM1, ITEM1_X, LABNO2_X, FACTORY_ID_X);
+                    Tuple<List<double[]>, List<double[]>, string, List<string>> Lab2Sample = DataSummary.GetSampleData(PLAN_NO, LAB_NO_X, QC_DATE, ITEM_ID, INSTR_ID_X, REA_ID_X, PROVIDER);
+                    Tuple<double[], double[]> Lab2Line = DataSummary.GetLineData(LAB_NO_X, QC_DATE, ITEM_ID, INSTR_ID_X, REA_ID_X, PROVIDER);
 
-                    Tuple<double, double, double, double> MutualRes = WebApiServer.DataSummary.MutualCalc(Item1QC, Tuple.Create(Item1Sample.Item1, Item1Sample.Item2), Item1Sample.Item3, Item1Line,
-                        Item2QC, Tuple.Create(Item2Sample.Item1, Item2Sample.Item2), Item2Line);
+                    Tuple<double, double, double, double> MutualRes = DataSummary.MutualCalc(Lab1QC, Tuple.Create(Lab1Sample.Item1, Lab1Sample.Item2), Lab1Sample.Item3, Lab1Line,
+                        Lab2QC, Tuple.Create(Lab2Sample.Item1, Lab2Sample.Item2), Lab2Line);
 
 
-                    return GalvoZa.WebApiCom.QComm.ToJsonData("{\"status\":\"1\",\"data\":[{\"item1\":\"" + MutualRes.Item1 + "\",\"item2\":\"" + MutualRes.Item2 + "\"}],\"msg\":\"获取成功\"}");
+                    return QComm.ToJsonData("{\"status\":\"1\",\"data\":[{\"item1\":\"" + MutualRes.Item1 + "\",\"item2\":\"" + MutualRes.Item2 + "\"}],\"msg\":\"获取成功\"}");
                 }
 
                 catch (Exception ex)
                 {
-                    return GalvoZa.WebApiCom.QComm.ToJsonData(GalvoZa.WebApiCom.CommFun.ResponseDataJson("0", null, ex.Message));
+                    return QComm.ToJsonData(CommFun.ResponseDataJson("0", null, ex.Message));
                 }
             }    
             else
             {
-                 return GalvoZa.WebApiCom.QComm.ToJsonDataErr(0, (DataTable)null, "验证失败");
+                 return QComm.ToJsonDataErr(0, null, "验证失败");
             } 
         }
     }
