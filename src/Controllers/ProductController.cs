@@ -15,20 +15,18 @@ namespace GalvoZa.Controllers
             product.Name = "哇哈哈";
             product.Count = 10;
             product.Price = 38.8;
-            ResultMsg resultMsg = null;
-            resultMsg = new ResultMsg();
+            ResultMsg resultMsg = new ResultMsg();
             resultMsg.status = (int)StatusCodeEnum.OK;
-            resultMsg.msg = ((StatusCodeEnum)StatusCodeEnum.OK).GetEnumText();
+            resultMsg.msg = StatusCodeEnum.OK.GetEnumText();
             resultMsg.data = product;
             return resultMsg.toJson();
         }
         [HttpPost]
         public HttpResponseMessage AddProudct(Product product)
         {
-            ResultMsg resultMsg = null;
-            resultMsg = new ResultMsg();
+            ResultMsg resultMsg = new ResultMsg();
             resultMsg.status = (int)StatusCodeEnum.OK;
-            resultMsg.msg = ((StatusCodeEnum)StatusCodeEnum.OK).GetEnumText();
+            resultMsg.msg = StatusCodeEnum.OK.GetEnumText();
             resultMsg.data = product;
             return resultMsg.toJson();
         }

@@ -27,7 +27,7 @@ namespace GalvoZa.Controllers
             {
                 result = new ResultMsg();
                 result.status = (int)StatusCodeEnum.UrlError;
-                result.msg = ((StatusCodeEnum)StatusCodeEnum.UrlError).GetEnumText();
+                result.msg = StatusCodeEnum.UrlError.GetEnumText();
                 result.data = "";
                 return result.toJson();
             }
@@ -35,7 +35,7 @@ namespace GalvoZa.Controllers
             {
 
                 Token token = (Token)HttpRuntime.Cache.Get(iStaffId.ToString());
-                if (HttpRuntime.Cache.Get(iStaffId.ToString()) == null)
+                if (token == null)
                 {
                     //创建Token
                     token = new Token();

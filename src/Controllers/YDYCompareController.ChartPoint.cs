@@ -36,7 +36,7 @@ namespace GalvoZa.Controllers
             if (UserSession.ISLogin(User_Token, user_id, "13", "0") == true)
             {
 
-                DataTable dt = new System.Data.DataTable();
+                DataTable dt = new DataTable();
 
                 #region 设置表信息
 
@@ -140,7 +140,6 @@ namespace GalvoZa.Controllers
 
                     for (int m = 0; m < dtTag.Rows.Count; m++)
                     {
-                        string msg = "";
                         try
                         {
                             //判断是否通过验证
@@ -150,7 +149,6 @@ namespace GalvoZa.Controllers
                                 dtTag.Rows[m]["INSTR_SN"].ToString(), SUPPER_PROVIDER, day, num, JMDPG_NUM,
                                 JMDPG_CV);
 
-                            err += msg;
                             //是否显示在图形上
                             if (notcheck)
                             {

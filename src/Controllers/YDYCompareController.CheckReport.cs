@@ -38,9 +38,9 @@ namespace GalvoZa.Controllers
             //判断是否登录超时
             if (UserSession.ISLogin(User_Token, uno, "13", "0"))
             {
-                return GalvoZa.WebApiCom.QComm.ToJsonData(TB_YDYCompare.GetLabSystem2024(uno, provider));
+                return QComm.ToJsonData(TB_YDYCompare.GetLabSystem2024(uno, provider));
             }
-            return GalvoZa.WebApiCom.QComm.ToJsonDataErr(0, null, "验证失败");
+            return QComm.ToJsonDataErr(0, null, "验证失败");
         }
 
         //获取PDF文件

@@ -46,7 +46,6 @@ namespace GalvoZa.Controllers
                   "\r\n    ";
                 SQLDatabase db = new SQLDatabase();
                 DataTable dt = db.QueryDataTable(sql);
-                DataTable groupitem = dt.DefaultView.ToTable(true, new string[] { "ITEM_ID" });
                 var strsql = new StringBuilder();
                 DateTime startTime = Convert.ToDateTime(startdate);
                 DateTime endTime = Convert.ToDateTime(enddate);
@@ -61,13 +60,6 @@ namespace GalvoZa.Controllers
                     
                     foreach (DataRow item in dt.AsEnumerable())
                     {
-                      
-                        string sstartdate = "2024-04-06";
-                        string senddate = "2024-12-31";
-                        if (Convert.ToDateTime(senddate) >= Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd")))
-                        {
-                            senddate = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
-                        }
                         YDYLineAndFangCheng lineandfangcheng = new YDYLineAndFangCheng();
                         JObject curdata = new JObject
                         {
@@ -103,14 +95,13 @@ namespace GalvoZa.Controllers
                                     string instrsn = obj1["INSTR_SN"].ToString();
                                     string groupno = obj1["GROUP_NO"].ToString();
                                     string planno = obj1["PLAN_NO"].ToString();
-                                    string itemid = obj1["ITEM_ID"].ToString();
                                     string slop = "";
                                     string intercept = "";
                                     string errmsgs = "";
                                     if (isok == "Y")
                                     {
                                         slop = fangcheng.Split('X')[0].Trim();
-                                        intercept = fangcheng.Split('X')[1].ToString().Trim().Replace("+", "");
+                                        intercept = fangcheng.Split('X')[1].Trim().Replace("+", "");
                                     }
                                     else
                                     {
@@ -124,13 +115,12 @@ namespace GalvoZa.Controllers
                                         if (errmsgs.Length > 0)
                                             errmsgs = errmsgs.Substring(0, errmsgs.Length - 1);
                                     }
-                                    strsql.Append("if not exists(select 'X' from biduidb.dbo.TB_LAB_QC_DATE_FANGCHENG where qc_date='" + QC_DATE + "' and lab_no='" + SqlText(labno) + "'  and item_id='" + SqlText(itemid) + "' and group_no='" + SqlText(groupno) + "' and instr_id='" + SqlText(instrid) + "' and rea_id='" + SqlText(reaid) + "' and instr_sn='" + SqlText(instrsn) + "' and SupperProvider='102477' )");
+                                    strsql.Append("if not exists(select 'X' from biduidb.dbo.TB_LAB_QC_DATE_FANGCHENG where qc_date='" + QC_DATE + "' and lab_no='" + SqlText(labno) + "'  and item_id='" + SqlText(item_id) + "' and group_no='" + SqlText(groupno) + "' and instr_id='" + SqlText(instrid) + "' and rea_id='" + SqlText(reaid) + "' and instr_sn='" + SqlText(instrsn) + "' and SupperProvider='102477' )");
                                     strsql.Append(" begin insert into biduidb.dbo.TB_LAB_QC_DATE_FANGCHENG(LAB_NO, ITEM_ID, QC_DATE, CREATOR, Intercept, Slope, LineRange, MaxConvert, MaxOriginal, MinConvert, MinOriginal, ErrMsg, PLAN_NO,CREATE_DATE,IsNull,IsTarget,SupperProvider,group_no,instr_id,rea_id,instr_sn) values(");
                                     strsql.Append("'" + SqlText(labno) + "','" + SqlText(item_id) + "','" + QC_DATE + "','102477','" + SqlText(intercept) + "','" + SqlText(slop) + "','','','','','','" + SqlText(errmsgs) + "','" + SqlText(planno) + "',getdate(),0,1,'102477','" + SqlText(groupno) + "','" + SqlText(instrid) + "','" + SqlText(reaid) + "','" + SqlText(instrsn) + "'); end ");
                                 }
                                 catch (Exception e)
                                 {
-                                    string msg = e.Message.ToString();
                                 }
                             }
                         }
@@ -158,7 +148,7 @@ namespace GalvoZa.Controllers
                                     if (isok == "Y")
                                     {
                                         slop = fangcheng.Split('X')[0].Trim();
-                                        intercept = fangcheng.Split('X')[1].ToString().Trim().Replace("+", "");
+                                        intercept = fangcheng.Split('X')[1].Trim().Replace("+", "");
                                     }
                                     else
                                     {
