@@ -76,11 +76,11 @@ left join TB_TEA te on te.TEA_ID=(select min(TEA_ID) from TB_TEA t3 where t3.ITE
 
         private static string Report(JObject obj, bool converted)
         {
-            string lab = Login(obj);
+            string caller = Login(obj), lab = caller;
             if (lab == null) return Fail("验证失败");
             string plan = (string)obj["PLAN_NO"] ?? "";
             if (string.IsNullOrEmpty((string)obj["LAB_NO"]) == false) lab = (string)obj["LAB_NO"];
-            if (!GalvoZa.WebApiCom.UserSession.CanSeeLab(Login(obj), lab, plan)) return Fail("验证失败");
+            if (!GalvoZa.WebApiCom.UserSession.CanSeeLab(caller, lab, plan)) return Fail("验证失败");
             if (Query("select PLAN_NO from TB_COMPARE_PLAN_INFO where PLAN_NO=@p0", plan).Rows.Count == 0) return Fail("计划不存在！");
             DataTable eqs = Equations(plan, lab);
             List<ReportModel> rows = Results(plan, lab, converted ? eqs : null);

@@ -75,11 +75,11 @@ from TB_COMPARE_PLAN_INFO t1 where t1.DEL_SIGN='N' and t1.SUPPER_PROVIDER=@p0 or
         /// </summary>
         public static string getLAbCompareInfo(JObject obj)
         {
-            string lab = Login(obj);
+            string caller = Login(obj), lab = caller;
             if (lab == null) return Fail("验证失败");
             if (!string.IsNullOrEmpty((string)obj["LAB_NO"])) lab = (string)obj["LAB_NO"];
             string plan = (string)obj["PLAN_NO"] ?? "";
-            if (!GalvoZa.WebApiCom.UserSession.CanSeeLab(Login(obj), lab, plan)) return Fail("验证失败");
+            if (!GalvoZa.WebApiCom.UserSession.CanSeeLab(caller, lab, plan)) return Fail("验证失败");
             return OkTables("system", Query(SystemSql + "and t1.PLAN_NO=@p0 and t1.LAB_NO=@p1", plan, lab),
                 "result", Query("select ITEM_ID,lot_no,qcresult,STATUS from TB_COMPARE_LAB_RESULT where PLAN_NO=@p0 and LAB_NO=@p1 order by ITEM_ID,lot_no", plan, lab));
         }
